@@ -1,0 +1,78 @@
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Data;
+using System.Windows.Input;
+
+namespace MultiServerSync.Core;
+
+public abstract class ObservableObject : INotifyPropertyChanged
+{
+    public event PropertyChangedEventHandler PropertyChanged;
+
+    protected bool Set<T>(ref T field, T value, [CallerMemberName] string name = null)
+    {
+        // Equal values raise nothing, and the return value tells the caller whether the field
+        // actually changed.
+        if (EqualityComparer<T>.Default.Equals(field, value)) return false;
+        field = value;
+        Raise(name);
+        return true;
+    }
+
+    /// <summary>
+    /// Raised on the calling thread. WPF bindings marshal scalar property changes, but this does
+    /// not apply to collection changes.
+    /// </summary>
+    protected void Raise([CallerMemberName] string name = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    protected void RaiseMany(params string[] names) { foreach (var name in names) Raise(name); }
+}
+
+public sealed class RelayCommand : ICommand
+{
+    private readonly Action execute;
+    private readonly Predicate<object> canExecute;
+
+    public RelayCommand(Action execute, Predicate<object> canExecute = null)
+    {
+        this.execute = execute ?? throw new ArgumentNullException(nameof(execute));
+        this.canExecute = canExecute;
+    }
+
+    /// <summary>
+    /// Re-query is driven by CommandManager, so CanExecute updates only when WPF suggests it or on
+    /// InvalidateRequerySuggested.
+    /// </summary>
+    public event EventHandler CanExecuteChanged { add => CommandManager.RequerySuggested += value; remove => CommandManager.RequerySuggested -= value; }
+    public bool CanExecute(object parameter) => canExecute?.Invoke(parameter) ?? true;
+    /// <summary>
+    /// The parameter is ignored on execute and only used by canExecute.
+    /// </summary>
+    public void Execute(object parameter) => execute();
+}
+
+public sealed class ShortLineConverter : IValueConverter
+{
+    public int Limit { get; set; } = 160;
+
+    public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        => Shorten(value as string, Limit);
+
+    public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        => Binding.DoNothing;
+
+    /// <summary>
+    /// Keeps only the first non-blank line, cut to the limit. An ellipsis marks that more lines
+    /// exist or that the line was cut.
+    /// </summary>
+    public static string Shorten(string text, int limit = 160)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return "";
+        var normalized = text.Replace("\r\n", "\n").Replace('\r', '\n');
+        var parts = normalized.Split('\n').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
+        var first = parts.FirstOrDefault() ?? "";
+        var result = first.Length > limit ? first[..limit].TrimEnd() : first;
+        bool hasMore = parts.Length > 1 || first.Length > limit;
+        return hasMore ? result + "…" : result;
+    }
+}

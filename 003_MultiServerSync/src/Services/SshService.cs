@@ -1,0 +1,519 @@
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using MultiServerSync.Core;
+using MultiServerSync.Models;
+using Renci.SshNet;
+using Renci.SshNet.Common;
+using Renci.SshNet.Sftp;
+
+namespace MultiServerSync.Services;
+
+/// <summary>A single path on a remote server, as returned by a directory listing.</summary>
+public sealed record RemoteEntry(string Name, string FullPath, bool IsDirectory,
+                                 long Length, DateTime Modified);
+
+/// <summary>
+/// What an upload may do about files already on the remote.
+///
+/// A file counts as up to date when its size matches and either its modification
+/// time matches (<see cref="MatchByDate"/>, reliable with <see cref="PreserveTimestamps"/>)
+/// or its content hash matches (<see cref="MatchByHash"/> — the stronger test).
+///
+/// With both tests on, either one passing is enough. With both off no file counts as
+/// up to date, so with <see cref="Overwrite"/> every file is re-sent every run — the
+/// escape hatch for servers whose clocks drift or whose mtimes can't be trusted.
+/// </summary>
+public sealed record UploadOptions(bool Overwrite = false, bool PreserveTimestamps = true,
+                                   bool MatchByDate = true, bool MatchByHash = false)
+{
+    /// <summary>True when at least one test decides if a file is up to date.</summary>
+    public bool Matching => MatchByDate || MatchByHash;
+}
+
+/// <summary>One file an upload sent, so the result can be inspected and verified afterwards.</summary>
+public sealed record UploadedFile(string LocalPath, string RemotePath, long Size);
+
+/// <summary>
+/// Tally from an upload, for both the status toast and the optional log panel.
+/// <paramref name="Files"/> carries the destinations that were sent, so the timestamp
+/// and checksum checks can run without re-walking either tree.
+/// </summary>
+public sealed record UploadStats(int FilesSent, int FilesSkipped, int FilesUpToDate,
+                                 int DirsCreated, long BytesSent,
+                                 IReadOnlyList<UploadedFile> Files);
+
+/// <summary>
+/// Output captured from an executed command, together with whether the remote process
+/// exited cleanly.
+/// </summary>
+public sealed record CommandOutcome(int? ExitCode, string StdOut, string StdErr,
+                                    bool TimedOut = false, string? ExitSignal = null)
+{
+    /// <summary>Why the process ended early, or null when it ended by itself.</summary>
+    public string? Interruption => TimedOut ? "Timed out" : ExitSignal switch
+    {
+        null => null,
+        "INT" => "Interrupted",
+        "HUP" => "Hung up",
+        "KILL" => "Killed",
+        "TERM" => "Terminated",
+        _ => $"Ended by SIG{ExitSignal}",
+    };
+}
+
+/// <summary>
+/// SSH/SFTP transport (SSH.NET). Connections are short-lived, one per call —
+/// SSH.NET's SftpClient is not thread-safe, so per-call clients avoid sharing one
+/// across parallel work.
+/// </summary>
+public static class SshService
+{
+    public static ConnectionInfo BuildConnectionInfo(ServerEntry server, AppSettings settings)
+    {
+        var methods = new List<AuthenticationMethod>();
+        if (!string.IsNullOrEmpty(server.KeyPath))
+            methods.Add(new PrivateKeyAuthenticationMethod(server.Username, new PrivateKeyFile(server.KeyPath)));
+        if (!string.IsNullOrEmpty(server.Password))
+            methods.Add(new PasswordAuthenticationMethod(server.Username, server.Password));
+        if (methods.Count == 0)
+            methods.Add(new NoneAuthenticationMethod(server.Username));
+        return new ConnectionInfo(server.Host, server.Port, server.Username, [.. methods]);
+    }
+
+    // -- Command / script execution --------------------------------------------------
+
+    public static Task<CommandOutcome> RunCommandAsync(ServerEntry server, AppSettings settings,
+        string command, CancellationToken ct) => Task.Run(() =>
+    {
+        using var client = new SshClient(BuildConnectionInfo(server, settings));
+        client.Connect();
+        try
+        {
+            using var cmd = client.RunCommand(command);
+            return new CommandOutcome(cmd.ExitStatus, cmd.Result, cmd.Error);
+        }
+        finally
+        {
+            try { client.Disconnect(); } catch { /* connection already gone */ }
+        }
+    }, ct);
+
+    /// <summary>
+    /// Runs a shell script, streaming each output line to <paramref name="live"/> as it's
+    /// produced. With <paramref name="sudo"/>, runs it as root via
+    /// <c>sudo -n sh -c '…'</c> — non-interactive by design (<c>-n</c>), since there's
+    /// no terminal here to answer a password prompt.
+    ///
+    /// Lines starting with the job marker carry the pid and process group of the running
+    /// script; they go to <paramref name="onJob"/> instead of the output, which is what
+    /// lets <see cref="SignalJobAsync"/> interrupt the script afterwards.
+    /// </summary>
+    public static Task<CommandOutcome> RunScriptAsync(ServerEntry server, AppSettings settings,
+        string script, bool sudo, Action<string>? live, CancellationToken ct,
+        Action<int, int>? onJob = null) => Task.Run(() =>
+    {
+        // Scripts may run for a long time; cancellation is the way out, and the
+        // keep-alive stops an idle link from being dropped while they work.
+        var info = BuildConnectionInfo(server, settings);
+        info.RetryAttempts = 0;
+
+        var command = sudo ? $"sudo -n sh -c {ShellQuote(SyncScript.Numbered(script))}" : script;
+        const string jobMarker = "msync:job:";
+
+        using var client = new SshClient(info);
+        client.KeepAliveInterval = TimeSpan.FromSeconds(30);
+        client.Connect();
+        try
+        {
+            using var cmd = client.CreateCommand(command);
+            using var cancel = ct.Register(() => { try { cmd.CancelAsync(); } catch { } });
+            var execution = cmd.BeginExecute();
+
+            var output = new StringBuilder();
+            using (var reader = new StreamReader(cmd.OutputStream, Encoding.UTF8))
+            {
+                while (reader.ReadLine() is { } line)
+                {
+                    if (line.StartsWith(jobMarker, StringComparison.Ordinal))
+                    {
+                        var ids = line[jobMarker.Length..].Split(':', ' ');
+                        if (ids.Length >= 2 && int.TryParse(ids[0], out var pid)
+                            && int.TryParse(ids[1], out var group))
+                            onJob?.Invoke(pid, group);
+                        continue;
+                    }
+                    output.AppendLine(line);
+                    live?.Invoke(line);
+                }
+            }
+
+            cmd.EndExecute(execution);
+            ct.ThrowIfCancellationRequested();
+            return new CommandOutcome(cmd.ExitStatus, output.ToString(), cmd.Error,
+                                      ExitSignal: cmd.ExitSignal);
+        }
+        finally
+        {
+            try { client.Disconnect(); } catch { }
+        }
+    }, ct);
+
+    /// <summary>
+    /// Sends <c>kill -SIG</c> to a job's process group over its own connection — the
+    /// interrupt and kill buttons, and the path that must not rely on the job's channel
+    /// being reachable for writing.
+    ///
+    /// The group is tried first so one signal ends every helper the script spawned;
+    /// the plain pid is the fallback. Returns whether any of the attempts landed.
+    /// </summary>
+    public static async Task<bool> SignalJobAsync(ServerEntry server, AppSettings settings,
+        int pid, int group, string signal, bool sudo)
+    {
+        if (string.IsNullOrEmpty(signal) || !signal.All(char.IsAsciiLetterOrDigit)) return false;
+        var command = $"kill -{signal} -{pid} 2>/dev/null || PATH=/usr/bin:/bin kill -{signal} -{group} 2>/dev/null || PATH=/usr/bin:/bin kill -{signal} {pid} 2>/dev/null";
+        if (sudo) command = "sudo -n sh -c " + ShellQuote(command);
+        var outcome = await RunCommandAsync(server, settings, command, CancellationToken.None);
+        return outcome.ExitCode == 0;
+    }
+
+    // -- Upload ------------------------------------------------------------------
+
+    /// <summary>
+    /// Uploads local files and directories to <paramref name="remoteRoot"/> on the
+    /// server, walking each tree recursively and preserving its structure — a
+    /// dropped folder arrives under its own name.
+    ///
+    /// Files already on the remote are compared as <see cref="UploadOptions"/> says:
+    /// up to date ones are left alone, others are replaced only with
+    /// <see cref="UploadOptions.Overwrite"/>.
+    /// </summary>
+    public static Task<UploadStats> UploadAsync(
+        ServerEntry server, AppSettings settings,
+        IReadOnlyList<TransferItem> items, string remoteRoot,
+        UploadOptions options, ConcurrentDictionary<string, string> localHashes,
+        Action<string> report, CancellationToken ct,
+        Action<UploadStep>? step = null) => Task.Run(() =>
+    {
+        var info = BuildConnectionInfo(server, settings);
+        using var sftp = new SftpClient(info);
+        sftp.Connect();
+
+        try
+        {
+            var stats = new Counters();
+            var root = ResolveHome(sftp, NormalizeRemote(remoteRoot));
+
+            report("Preparing the destination…");
+            var directories = new List<string> { root };
+            var files = new List<(string Local, string Remote)>();
+            foreach (var item in items)
+            {
+                var local = item.LocalPath;
+                if (Directory.Exists(local))
+                {
+                    var top = CombineRemote(root, Path.GetFileName(Path.TrimEndingDirectorySeparator(local)));
+                    directories.Add(top);
+                    foreach (var dir in Directory.EnumerateDirectories(local, "*", SearchOption.AllDirectories))
+                        directories.Add(CombineRemote(top, ToRemoteRelative(local, dir)));
+                    foreach (var file in Directory.EnumerateFiles(local, "*", SearchOption.AllDirectories))
+                        files.Add((file, CombineRemote(top, ToRemoteRelative(local, file))));
+                }
+                else if (File.Exists(local))
+                {
+                    files.Add((local, CombineRemote(root, Path.GetFileName(local))));
+                }
+            }
+
+            var known = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var dir in directories)
+            {
+                ct.ThrowIfCancellationRequested();
+                EnsureDirectory(sftp, dir, known, stats);
+            }
+
+            var scan = new Scan(options,
+                options.MatchByHash
+                    ? HashRemote(server, settings, [.. files.Select(f => f.Remote)], ct)
+                    : new Dictionary<string, string>(),
+                localHashes);
+
+            report($"Uploading {files.Count} files…");
+            step?.Invoke(UploadStep.Uploading);
+            foreach (var (local, remote) in files)
+            {
+                ct.ThrowIfCancellationRequested();
+                var localInfo = new FileInfo(local);
+                if (sftp.Exists(remote))
+                {
+                    if (IsUpToDate(sftp.GetAttributes(remote), localInfo, local, remote, scan))
+                    {
+                        stats.UpToDate++;
+                        continue;
+                    }
+                    if (!scan.Options.Overwrite)
+                    {
+                        stats.Skipped++;
+                        continue;
+                    }
+                }
+
+                report($"Uploading {Path.GetFileName(local)}…");
+                using (var stream = File.OpenRead(local))
+                    sftp.UploadFile(stream, remote, canOverride: true);
+                if (scan.Options.PreserveTimestamps)
+                    sftp.SetLastWriteTimeUtc(remote, localInfo.LastWriteTimeUtc);
+
+                stats.Files++;
+                stats.Bytes += localInfo.Length;
+                stats.Uploaded.Add(new UploadedFile(local, remote, localInfo.Length));
+            }
+
+            return new UploadStats(stats.Files, stats.Skipped, stats.UpToDate,
+                                   stats.Dirs, stats.Bytes, stats.Uploaded);
+        }
+        finally
+        {
+            try { sftp.Disconnect(); } catch { }
+        }
+    }, ct);
+
+    /// <summary>
+    /// Compares uploaded files against the server via <c>sha256sum</c> and deletes any
+    /// whose remote hash differs from the local one, so each surviving file is known to
+    /// have arrived intact. Returns the number of files verified.
+    ///
+    /// Remote paths are batched into as few commands as possible; a file whose remote
+    /// hash can't be read is neither counted nor deleted.
+    /// </summary>
+    public static Task<int> VerifyChecksumsAsync(
+        ServerEntry server, AppSettings settings,
+        IReadOnlyList<UploadedFile> files,
+        ConcurrentDictionary<string, string> localHashes,
+        Action<string> report, CancellationToken ct) => Task.Run(() =>
+    {
+        if (files.Count == 0) return 0;
+
+        report("Uploaded " + files.Count + " files; verifying checksums…");
+        var remote = HashRemote(server, settings, [.. files.Select(f => f.RemotePath)], ct);
+
+        var verified = 0;
+        var mismatched = new List<string>();
+        foreach (var file in files)
+        {
+            ct.ThrowIfCancellationRequested();
+            if (!remote.TryGetValue(file.RemotePath, out var actual)) continue;
+            var expected = localHashes.GetOrAdd(file.LocalPath, HashLocalFile);
+            if (actual == expected) verified++;
+            else mismatched.Add(file.RemotePath);
+        }
+
+        if (mismatched.Count > 0)
+        {
+            report($"{mismatched.Count} files failed verification and were removed");
+            RunCommandAsync(server, settings, "rm -f -- " + string.Join(' ', mismatched.Select(ShellQuote)), ct)
+                .GetAwaiter().GetResult();
+        }
+        return verified;
+    }, ct);
+
+    // -- Directory tree (for the remote file browser) ---------------------
+
+    public static Task<IReadOnlyList<RemoteEntry>> ListDirectoryAsync(
+        ServerEntry server, AppSettings settings, string path, CancellationToken ct) =>
+        Task.Run<IReadOnlyList<RemoteEntry>>(() =>
+        {
+            var info = BuildConnectionInfo(server, settings);
+            using var sftp = new SftpClient(info);
+            sftp.Connect();
+            try
+            {
+                var entries = sftp.ListDirectory(path);
+                return entries
+                    .Where(ft => ft.Name is not "." and not "..")
+                    .Select(ft => new RemoteEntry(
+                        Name: ft.Name,
+                        FullPath: ft.FullName,
+                        IsDirectory: ft.IsDirectory,
+                        Length: ft.IsDirectory ? 0 : ft.Length,
+                        Modified: ft.LastWriteTime))
+                    .ToList();
+            }
+            finally
+            {
+                try { sftp.Disconnect(); } catch { }
+            }
+        }, ct);
+
+    public static Task CreateRemoteDirectoryAsync(ServerEntry server, AppSettings settings,
+        string path, CancellationToken ct) => Task.Run(() =>
+    {
+        var info = BuildConnectionInfo(server, settings);
+        using var sftp = new SftpClient(info);
+        sftp.Connect();
+        try { sftp.CreateDirectory(path); }
+        finally
+        {
+            try { sftp.Disconnect(); } catch { }
+        }
+    }, ct);
+
+    // -- Connection readiness -------------------------------------------------
+
+    /// <summary>Asks the server which authentication methods it accepts, by offering the
+    /// "none" method and reading the list that comes back with its refusal.</summary>
+    public static Task<IReadOnlyList<string>> ProbeAllowedAuthenticationsAsync(
+        ServerEntry server, AppSettings settings, CancellationToken ct) =>
+        Task.Run<IReadOnlyList<string>>(() =>
+        {
+            var info = BuildConnectionInfo(server, settings);
+            var none = new NoneAuthenticationMethod(info.Username);
+            using var client = new SshClient(new ConnectionInfo(info.Host, info.Port, info.Username, none));
+            try { client.Connect(); }
+            catch (SshAuthenticationException) { /* expected: the refusal carries the list */ }
+            finally
+            {
+                try { client.Disconnect(); } catch { }
+            }
+            return none.AllowedAuthentications ?? [];
+        }, ct);
+
+    /// <summary>Like <see cref="ProbeAllowedAuthenticationsAsync"/>, but never throws — failures
+    /// resolve to an empty list, which the caller takes as "no readiness hint".</summary>
+    public static async Task<IReadOnlyList<string>> TryProbeAuthMethodsAsync(
+        ServerEntry server, AppSettings settings)
+    {
+        try
+        {
+            return await ProbeAllowedAuthenticationsAsync(server, settings, CancellationToken.None);
+        }
+        catch { return []; }
+    }
+
+    public static string Describe(Exception ex, ServerEntry server)
+    {
+        return ex switch
+        {
+            SshException s when s.Message.Contains("auth", StringComparison.OrdinalIgnoreCase)
+                => $"Authentication failed ({server.AuthSummary}) — check your keys or password.",
+            SocketException
+              or OperationCanceledException
+              or InvalidOperationException
+              or TimeoutException => SshAdvisor.GenericFailure,
+            _ => ex.Message,
+        };
+    }
+
+    public static string NormalizeRemote(string path)
+    {
+        if (string.IsNullOrWhiteSpace(path)) return "~";
+        return path;
+    }
+
+    // Posix-style remote joins: '/' separators regardless of host OS,
+    // and the tilde stays a home-dir shortcut rather than expanded client-side.
+    public static string CombineRemote(string basePath, string name)
+    {
+        basePath = NormalizeRemote(basePath);
+        var trimmed = basePath.TrimEnd('/');
+        return trimmed.Length == 0 ? "/" + name : trimmed + "/" + name;
+    }
+
+    public static string ParentRemote(string path)
+    {
+        if (string.IsNullOrEmpty(path) || path == "/") return "/";
+        var last = path.TrimEnd('/').LastIndexOf('/');
+        return last <= 0 ? "/" : path[..last];
+    }
+
+    /// <summary>Single-quotes a value for a POSIX shell.</summary>
+    public static string ShellQuote(string value) =>
+        "'" + value.Replace("'", "'\\''") + "'";
+
+    private static string ResolveHome(SftpClient sftp, string path) =>
+        path == "~" ? sftp.WorkingDirectory
+        : path.StartsWith("~/", StringComparison.Ordinal) ? CombineRemote(sftp.WorkingDirectory, path[2..])
+        : path;
+
+    private static string ToRemoteRelative(string root, string path) =>
+        Path.GetRelativePath(root, path).Replace('\\', '/');
+
+    private static void EnsureDirectory(SftpClient sftp, string path, HashSet<string> known, Counters stats)
+    {
+        if (path == "/" || !known.Add(path)) return;
+        EnsureDirectory(sftp, ParentRemote(path), known, stats);
+        if (sftp.Exists(path)) return;
+        sftp.CreateDirectory(path);
+        stats.Dirs++;
+    }
+
+    private static bool IsUpToDate(SftpFileAttributes remote, FileInfo local, string localPath,
+        string remotePath, Scan scan)
+    {
+        if (!scan.Options.Matching || remote.Size != local.Length) return false;
+        if (scan.Options.MatchByDate
+            && Math.Abs((remote.LastWriteTimeUtc - local.LastWriteTimeUtc).TotalSeconds) < 1)
+            return true;
+        return scan.Options.MatchByHash
+            && scan.RemoteHashes.TryGetValue(remotePath, out var hash)
+            && hash == scan.LocalHash(localPath);
+    }
+
+    private static string HashLocalFile(string path)
+    {
+        using var stream = File.OpenRead(path);
+        return Convert.ToHexStringLower(SHA256.HashData(stream));
+    }
+
+    /// <summary>Hashes the given remote files with <c>sha256sum</c>, in batches of about
+    /// 128 KB of arguments; files that are missing or unreadable are left out.</summary>
+    private static Dictionary<string, string> HashRemote(ServerEntry server, AppSettings settings,
+        IReadOnlyList<string> paths, CancellationToken ct)
+    {
+        var hashes = new Dictionary<string, string>(StringComparer.Ordinal);
+        var batch = new StringBuilder();
+
+        void Flush()
+        {
+            if (batch.Length == 0) return;
+            var outcome = RunCommandAsync(server, settings, "sha256sum --" + batch + " 2>/dev/null", ct)
+                .GetAwaiter().GetResult();
+            foreach (var line in outcome.StdOut.Split('\n'))
+            {
+                var separator = line.IndexOf("  ", StringComparison.Ordinal);
+                if (separator == 64)
+                    hashes[line[(separator + 2)..].TrimEnd('\r')] = line[..separator];
+            }
+            batch.Clear();
+        }
+
+        foreach (var path in paths)
+        {
+            batch.Append(' ').Append(ShellQuote(path));
+            if (batch.Length > 128 * 1024) Flush();
+        }
+        Flush();
+        return hashes;
+    }
+
+    private sealed class Scan(UploadOptions options, IReadOnlyDictionary<string, string> remoteHashes,
+                              ConcurrentDictionary<string, string> localHashes)
+    {
+        public UploadOptions Options { get; } = options;
+        public IReadOnlyDictionary<string, string> RemoteHashes { get; } = remoteHashes;
+
+        public string LocalHash(string path) => localHashes.GetOrAdd(path, HashLocalFile);
+    }
+
+    private sealed class Counters
+    {
+        public int Files;
+        public int Skipped;
+        public int UpToDate;
+        public int Dirs;
+        public long Bytes;
+        public readonly List<UploadedFile> Uploaded = [];
+    }
+}

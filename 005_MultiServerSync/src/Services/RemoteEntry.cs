@@ -1,0 +1,11 @@
+using System;
+using Renci.SshNet;
+using Renci.SshNet.Common;
+using MultiServerSync.Models;
+
+namespace MultiServerSync.Services;
+
+/// <summary>
+/// Records compare by value, so entries are equal only when all five fields match.
+/// </summary>
+public sealed record RemoteEntry(string Name, string FullPath, bool IsDirectory, long Length, DateTime Modified);
