@@ -63,7 +63,7 @@ public sealed class InstallStep : INotifyPropertyChanged
 
     public FontWeight Weight => State == StepState.Running ? FontWeights.SemiBold : FontWeights.Normal;
 
-    public double Opacity => State == StepState.Pending ? 0.6 : 1;
+    public double Opacity => State == StepState.Waiting ? 0.6 : 1;
 
     private void Raise([CallerMemberName] string? name = null)
     {
