@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
-using System.Windows.Data;
 using System.Windows.Input;
 
 namespace MultiServerSync.Core;
@@ -30,10 +29,10 @@ public abstract class ObservableObject : INotifyPropertyChanged
 
 public sealed class RelayCommand : ICommand
 {
-    private readonly Action execute;
+    private readonly Action<object?> execute;
     private readonly Predicate<object> canExecute;
 
-    public RelayCommand(Action execute, Predicate<object> canExecute = null)
+    public RelayCommand(Action<object?> execute, Predicate<object> canExecute = null)
     {
         this.execute = execute ?? throw new ArgumentNullException(nameof(execute));
         this.canExecute = canExecute;
@@ -46,33 +45,7 @@ public sealed class RelayCommand : ICommand
     public event EventHandler CanExecuteChanged { add => CommandManager.RequerySuggested += value; remove => CommandManager.RequerySuggested -= value; }
     public bool CanExecute(object parameter) => canExecute?.Invoke(parameter) ?? true;
     /// <summary>
-    /// The parameter is ignored on execute and only used by canExecute.
+    /// The parameter is handed on to the action and to canExecute.
     /// </summary>
-    public void Execute(object parameter) => execute();
-}
-
-public sealed class ShortLineConverter : IValueConverter
-{
-    public int Limit { get; set; } = 160;
-
-    public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
-        => Shorten(value as string, Limit);
-
-    public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
-        => Binding.DoNothing;
-
-    /// <summary>
-    /// Keeps only the first non-blank line, cut to the limit. An ellipsis marks that more lines
-    /// exist or that the line was cut.
-    /// </summary>
-    public static string Shorten(string text, int limit = 160)
-    {
-        if (string.IsNullOrWhiteSpace(text)) return "";
-        var normalized = text.Replace("\r\n", "\n").Replace('\r', '\n');
-        var parts = normalized.Split('\n').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
-        var first = parts.FirstOrDefault() ?? "";
-        var result = first.Length > limit ? first[..limit].TrimEnd() : first;
-        bool hasMore = parts.Length > 1 || first.Length > limit;
-        return hasMore ? result + "…" : result;
-    }
+    public void Execute(object parameter) => execute(parameter);
 }

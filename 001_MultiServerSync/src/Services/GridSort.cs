@@ -1,9 +1,11 @@
+using System.ComponentModel;
 using System.Windows.Controls;
 
 namespace MultiServerSync.Services;
 
-// Marks the state for saving whenever a grid's sort changes,
-// so the chosen sort is kept.
+// Puts a grid's saved sort back and records every new one in
+// the settings ("SortMemberPath:direction" per key), so the
+// chosen sort is kept.
 public static class GridSort
 {
     public static void Keep(DataGrid grid, string key)
@@ -12,9 +14,22 @@ public static class GridSort
         if (string.IsNullOrEmpty(key))
             return;
 
-        grid.Sorting += delegate
+        if (AppState.Current.Settings.GridSort.TryGetValue(key, out var saved)
+            && saved.Split(':') is [var member, var text]
+            && Enum.TryParse<ListSortDirection>(text, out var direction))
         {
-            AppState.Current.MarkDirty();
+            grid.Items.SortDescriptions.Add(new SortDescription(member, direction));
+            foreach (var column in grid.Columns.Where(c => c.SortMemberPath == member))
+                column.SortDirection = direction;
+        }
+
+        grid.Sorting += (_, e) =>
+        {
+            // The grid sorts after this event: ascending, unless the column is ascending already.
+            var next = e.Column.SortDirection == ListSortDirection.Ascending
+                ? ListSortDirection.Descending
+                : ListSortDirection.Ascending;
+            AppState.Current.Settings.GridSort[key] = e.Column.SortMemberPath + ":" + next;
         };
     }
 }

@@ -1,92 +1,51 @@
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.Text;
-using System.Windows.Controls;
-using Wpf.Ui;
-using Wpf.Ui.Controls;
-using System.Windows.Media;
-using System.Windows.Threading;
 using MultiServerSync.Core;
 using MultiServerSync.Models;
-using Application = System.Windows.Application;
-using TextBox = System.Windows.Controls.TextBox;
-using WpfBrush = System.Windows.Media.SolidColorBrush;
-using WpfColor = System.Windows.Media.Color;
-using WpfBrushes = System.Windows.Media.Brushes;
 
 namespace MultiServerSync.Services;
 
 /// <summary>
-/// One bulk operation — the progress + result log behind a batch dialog.
+/// One bulk operation — the progress + result log behind the output panel.
 ///
-/// It owns the whole lifecycle the dialog used to manage piecemeal: building the
-/// result list up front (so nothing waits on a first response), running workers in
-/// parallel under the configured cap, the single progress bar, the success / failed
-/// tally, and the <see cref="Cancel"/> that a running batch must be able to stop
-/// mid-flight.
+/// It owns the whole lifecycle: building the result list up front (so nothing waits on
+/// a first response), running workers in parallel under the configured cap, and the
+/// <see cref="Cancel"/> that a running batch must be able to stop mid-flight. It writes
+/// no log lines; the tab that runs it does.
 /// </summary>
 public sealed partial class OperationBatch : ObservableObject
 {
     private CancellationTokenSource? _cancellation;
     private ServerWork? _work;
     private string _operationName = "";
+    private bool _isRunning;
+    private bool _usedSudo;
 
     public ObservableCollection<OperationResult> Results { get; } = [];
 
-    public string Scope { get => Get<string>(""); set => Set(value); }
+    /// <summary>The tab the batch belongs to; the summary puts it before each server's name.</summary>
+    public string Scope { get; set; } = "";
 
-    /// <summary>True when at least one job ran with <c>sudo</c> (the header caption).</summary>
-    public bool UsedSudo { get => Get<bool>(false); set => Set(value); }
+    /// <summary>True when the jobs run with <c>sudo</c>, so signals to them need it too.</summary>
+    public bool UsedSudo { get => _usedSudo; set => Set(ref _usedSudo, value); }
     public bool HasResults => Results.Count > 0;
-    public bool IsRunning => Get<bool>(false);
+    public bool IsRunning { get => _isRunning; private set => Set(ref _isRunning, value); }
     public bool IsIdle => !IsRunning;
     public int Total => Results.Count;
-    public int Done => Results.Count(x => x.State is JobState.Succeeded
-                                        or JobState.Failed or JobState.Cancelled);
-    public int SuccessCount => Results.Count(x => x.State is JobState.Succeeded);
-    public int FailedCount => Results.Count(x => x.State is JobState.Failed);
-    public bool CanRetry => !IsRunning && HasResults
-        && Results.Any(x => x.State is JobState.Failed or JobState.Cancelled);
 
-    /// <summary>A determinate bar while running; indeterminate (-1) before the first
-    /// result is built and after a finish with nothing done.</summary>
-    public double ProgressPercent => Total == 0 || (!IsRunning && Done == 0)
-        ? -1 : 100.0 * Done / Total;
-
-    public string ProgressText => Get<string>("Ready");
-
-    /// <summary>Headline of the prominent result banner: what happened, in one phrase.</summary>
-    public string SummaryText => Get<string>("");
-
-    private string StatusText => Get<string>("");
-    private string ErrorText => Get<string>("");
-
-    /// <summary>Plain-text rendering of what's on screen, for the clipboard — status
-    /// glyph, name, detail, and the full server output (which the list truncates).</summary>
+    /// <summary>Plain-text rendering of what's on screen, for the clipboard — each server's
+    /// title, status and the full server output.</summary>
     public string BuildTranscript()
     {
         var sb = new StringBuilder();
-        if (SummaryText.Length > 0) sb.AppendLine(SummaryText).AppendLine();
-
         foreach (var r in Results)
         {
-            var glyph = r.State switch
-            {
-                JobState.Succeeded => "✓",
-                JobState.Failed => "✕",
-                JobState.Cancelled => "–",
-                JobState.Running => "…",
-                _ => " ",
-            };
-            sb.AppendLine($"{glyph} {r.Name}");
-            if (r.Detail.Length > 0) sb.AppendLine($"    {r.Detail}");
+            sb.AppendLine($"{r.FullTitle} — {r.StatusText}");
             if (r.Output.Length > 0)
-                sb.AppendLine(r.Output.Trim().Split('\n')
-                                       .Select(line => "    " + line.TrimEnd('\r'))
-                                       .StringJoin("\n"));
+                sb.AppendLine(r.Output.TrimEnd());
+            sb.AppendLine();
         }
-        var errors = StatusText.Length > 0 ? StatusText : ErrorText;
-        if (errors.Length > 0)
-            sb.AppendLine().AppendLine("Notices:").Append("    " + errors.Replace("\n", "\n    "));
         return sb.ToString().Trim();
     }
 
@@ -94,86 +53,57 @@ public sealed partial class OperationBatch : ObservableObject
     /// Sends <c>Ctrl-C</c> to the running scripts — a permissible interruption, exactly
     /// what pressing it in a terminal does, which most scripts' cleanup trap answers.
     /// </summary>
-    public async Task InterruptAsync()
-    {
-        if (!IsRunning) return;
-        Set("Requesting a graceful stop…", nameof(ProgressText));
-        await Task.WhenAll(Results.Select(result => result.InterruptAsync()));
-    }
+    public Task InterruptAsync() => SignalAsync("INT");
 
     /// <summary>Ends the running scripts and their sudo helpers the hard way, on every
     /// target — the unconditional counterpart of <see cref="InterruptAsync"/>.</summary>
-    public async Task KillAsync()
+    public Task KillAsync() => SignalAsync("KILL");
+
+    private async Task SignalAsync(string signal)
     {
-        if (!IsRunning) return;
-        Set("Killing the current scripts…", nameof(ProgressText));
-        await Task.WhenAll(Results.Select(result => result.KillAsync()));
+        var settings = AppState.Current.Settings;
+        await Task.WhenAll(Results.Where(result => result.IsRunning && result.RemotePid > 0).Select(result =>
+        {
+            result.Interrupted = true;
+            return SshService.SignalJobAsync(result.Server, settings, result.RemotePid, result.RemoteGroup, signal, UsedSudo);
+        }));
     }
 
     /// <summary>Stops the running batch: results not yet finished end as cancelled.</summary>
     public void Cancel() => _cancellation?.Cancel();
 
-    /// <summary>Mirrors the pass/fail feedback of the SSH dialog and splits failures into
-    /// the friendly security guidance and a copyable technical summary.</summary>
-    public void TrackAll(IReadOnlyList<OperationBatch> sources, string operationName)
+    /// <summary>The summary of several tabs' runs: their results, each marked with its tab.</summary>
+    public void Load(IReadOnlyList<OperationBatch> sources, string operationName)
     {
-        void Refresh()
-        {
-            var all = sources.SelectMany(source => source.Results).ToList();
-            Raise(nameof(HasResults)); Raise(nameof(Total)); Raise(nameof(Done));
-            Raise(nameof(SuccessCount)); Raise(nameof(FailedCount));
-            Raise(nameof(ProgressPercent)); Raise(nameof(ProgressText)); Raise(nameof(CanRetry));
-            if (IsRunning) return;
-
-            Set(BuildSummary(operationName, all), nameof(SummaryText));
-
-            var friendly = new List<string>();
-            var details = new List<string>();
-            foreach (var result in all.Where(result => result.State == JobState.Failed))
-            {
-                var (severity, advice) = SshAdvisor.Classify(result.ErrorText);
-                if (severity == AdviceSeverity.Security)
-                {
-                    if (friendly.LastOrDefault() != advice) friendly.Add(advice);
-                }
-                else
-                {
-                    if (friendly.LastOrDefault() != SshAdvisor.GenericFailure)
-                        friendly.Add(SshAdvisor.GenericFailure);
-                    details.Add($"{result.Name}: {result.ErrorText}");
-                }
-            }
-            Set(string.Join('\n', friendly), nameof(StatusText));
-            Set(string.Join('\n', details), nameof(ErrorText));
-        }
-
+        _operationName = operationName;
+        _work = null;
+        Results.Clear();
         foreach (var source in sources)
-            source.PropertyChanged += (_, e) =>
+            foreach (var result in source.Results)
             {
-                if (e.PropertyName is nameof(HasResults) or nameof(Total) or nameof(Done)
-                    or nameof(SuccessCount) or nameof(FailedCount) or nameof(ProgressPercent)
-                    or nameof(ProgressText) or nameof(CanRetry) or nameof(IsRunning))
-                    Refresh();
-            };
-        Refresh();
+                result.Scope = source.Scope;
+                Results.Add(result);
+            }
+        Raise(nameof(Total)); Raise(nameof(HasResults));
     }
 
     /// <summary>
-    /// Runs a fresh batch — clearing whatever the log holds — over the given servers,
-    /// gates them at <paramref name="maxParallel"/>, and ticks progress as each one ends.
-    /// Total is known up front, so the bar is determinate the whole time. Workers never
-    /// throw: a failure is a failed result.
+    /// Runs the batch over the given servers, gated at <paramref name="maxParallel"/>. A server
+    /// that already has a result keeps it, and its earlier output stays under a header line.
+    /// Workers never throw: a failure is a failed result.
     /// </summary>
     public async Task RunAsync(string operationName, IReadOnlyList<ServerEntry> servers,
-        ServerWork work, int maxParallel)
+        int maxParallel, ServerWork work)
     {
         _operationName = operationName;
         _work = work;
+        var results = servers.Select(server =>
+            Results.FirstOrDefault(result => result.Server.Id == server.Id) ?? new OperationResult(server)).ToList();
         Results.Clear();
-        foreach (var server in servers)
-            Results.Add(new OperationResult { Name = server.DisplayName, Server = server });
-        Raise(nameof(Total)); Raise(nameof(Done)); Raise(nameof(HasResults));
-        await RunAttemptAsync(work, Results.ToList(), maxParallel);
+        foreach (var result in results)
+            Results.Add(result);
+        Raise(nameof(Total)); Raise(nameof(HasResults));
+        await RunAttemptAsync(work, results, maxParallel);
     }
 
     /// <summary>
@@ -182,9 +112,9 @@ public sealed partial class OperationBatch : ObservableObject
     /// </summary>
     public async Task RetryFailedAsync(int maxParallel)
     {
-        if (!CanRetry || _work is null) return;
+        if (IsRunning || _work is null) return;
 
-        var failed = Results.Where(result => result.State is JobState.Failed or JobState.Cancelled)
+        var failed = Results.Where(result => result.Status is OperationStatus.Failed or OperationStatus.Cancelled)
                             .ToList();
         await RunAttemptAsync(_work, failed, maxParallel);
     }
@@ -192,55 +122,60 @@ public sealed partial class OperationBatch : ObservableObject
     private async Task RunAttemptAsync(ServerWork work, IReadOnlyList<OperationResult> targets,
         int maxParallel)
     {
-        Set("", nameof(SummaryText));
-        Set("", nameof(StatusText));
-        Set("", nameof(ErrorText));
-        UsedSudo = false;
-        Set(true, nameof(IsRunning));
-        Raise(nameof(IsIdle)); Raise(nameof(HasResults)); Raise(nameof(CanRetry));
-        Set($"Running {_operationName.ToLower()} on {targets.Count} servers…", nameof(ProgressText));
+        foreach (var result in targets)
+        {
+            result.StartNextRun("── " + _operationName + " ──");
+            result.ResetJob();
+        }
+        IsRunning = true;
+        Raise(nameof(IsIdle));
 
         using var cts = new CancellationTokenSource();
         _cancellation = cts;
         var ct = cts.Token;
-        var gate = new SemaphoreSlim(Math.Max(1, maxParallel));
-        var doneLock = new Lock();
+        using var gate = new SemaphoreSlim(Math.Max(1, maxParallel));
 
-        await Task.WhenAll(targets.Select(async result =>
+        try
         {
-            var entered = false;
-            try
+            await Task.WhenAll(targets.Select(async result =>
             {
-                await gate.WaitAsync(ct);
-                entered = true;
-                result.State = JobState.Running;
-                var progress = new OperationProgress(result);
-                await work(progress);
-            }
-            catch (OperationCanceledException)
-            {
-                result.State = JobState.Cancelled;
-                result.Detail = "Cancelled";
-            }
-            catch (Exception ex)
-            {
-                result.State = JobState.Failed;
-                result.ErrorText = SshService.Describe(ex, result.Server);
-            }
-            finally
-            {
-                if (entered) gate.Release();
-                lock (doneLock) Set($"{Done} of {Total} servers handled", nameof(ProgressText));
-                Raise(nameof(ProgressPercent)); Raise(nameof(Done));
-                Raise(nameof(SuccessCount)); Raise(nameof(FailedCount));
-            }
-        }));
-
-        _cancellation = null;
-        Set(false, nameof(IsRunning));
-        Raise(nameof(IsIdle)); Raise(nameof(ProgressPercent)); Raise(nameof(CanRetry));
-        Set(cts.IsCancellationRequested
-            ? $"{_operationName} stopped"
-            : $"{_operationName} finished on {targets.Count} servers", nameof(ProgressText));
+                var entered = false;
+                var clock = new Stopwatch();
+                try
+                {
+                    await gate.WaitAsync(ct);
+                    entered = true;
+                    clock.Start();
+                    result.Status = OperationStatus.Running;
+                    await work(result.Server, result, ct);
+                    if (result.Status == OperationStatus.Running)
+                        result.Status = OperationStatus.Success;
+                }
+                catch (OperationCanceledException)
+                {
+                    result.Status = OperationStatus.Cancelled;
+                }
+                catch (Exception ex)
+                {
+                    result.Message = SshService.Describe(ex, result.Server);
+                    result.Append("ОШИБКА: " + ex.Message);
+                    result.Status = OperationStatus.Failed;
+                }
+                finally
+                {
+                    if (entered)
+                    {
+                        gate.Release();
+                        result.Duration = clock.Elapsed;
+                    }
+                }
+            }));
+        }
+        finally
+        {
+            _cancellation = null;
+            IsRunning = false;
+            Raise(nameof(IsIdle));
+        }
     }
 }

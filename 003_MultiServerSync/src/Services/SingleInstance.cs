@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using MultiServerSync.Core;
-using Wpf.Ui;
 using Wpf.Ui.Controls;
 using MultiServerSync.Models;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;

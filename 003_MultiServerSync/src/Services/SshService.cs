@@ -11,59 +11,6 @@ using Renci.SshNet.Sftp;
 
 namespace MultiServerSync.Services;
 
-/// <summary>A single path on a remote server, as returned by a directory listing.</summary>
-public sealed record RemoteEntry(string Name, string FullPath, bool IsDirectory,
-                                 long Length, DateTime Modified);
-
-/// <summary>
-/// What an upload may do about files already on the remote.
-///
-/// A file counts as up to date when its size matches and either its modification
-/// time matches (<see cref="MatchByDate"/>, reliable with <see cref="PreserveTimestamps"/>)
-/// or its content hash matches (<see cref="MatchByHash"/> — the stronger test).
-///
-/// With both tests on, either one passing is enough. With both off no file counts as
-/// up to date, so with <see cref="Overwrite"/> every file is re-sent every run — the
-/// escape hatch for servers whose clocks drift or whose mtimes can't be trusted.
-/// </summary>
-public sealed record UploadOptions(bool Overwrite = false, bool PreserveTimestamps = true,
-                                   bool MatchByDate = true, bool MatchByHash = false)
-{
-    /// <summary>True when at least one test decides if a file is up to date.</summary>
-    public bool Matching => MatchByDate || MatchByHash;
-}
-
-/// <summary>One file an upload sent, so the result can be inspected and verified afterwards.</summary>
-public sealed record UploadedFile(string LocalPath, string RemotePath, long Size);
-
-/// <summary>
-/// Tally from an upload, for both the status toast and the optional log panel.
-/// <paramref name="Files"/> carries the destinations that were sent, so the timestamp
-/// and checksum checks can run without re-walking either tree.
-/// </summary>
-public sealed record UploadStats(int FilesSent, int FilesSkipped, int FilesUpToDate,
-                                 int DirsCreated, long BytesSent,
-                                 IReadOnlyList<UploadedFile> Files);
-
-/// <summary>
-/// Output captured from an executed command, together with whether the remote process
-/// exited cleanly.
-/// </summary>
-public sealed record CommandOutcome(int? ExitCode, string StdOut, string StdErr,
-                                    bool TimedOut = false, string? ExitSignal = null)
-{
-    /// <summary>Why the process ended early, or null when it ended by itself.</summary>
-    public string? Interruption => TimedOut ? "Timed out" : ExitSignal switch
-    {
-        null => null,
-        "INT" => "Interrupted",
-        "HUP" => "Hung up",
-        "KILL" => "Killed",
-        "TERM" => "Terminated",
-        _ => $"Ended by SIG{ExitSignal}",
-    };
-}
-
 /// <summary>
 /// SSH/SFTP transport (SSH.NET). Connections are short-lived, one per call —
 /// SSH.NET's SftpClient is not thread-safe, so per-call clients avoid sharing one
@@ -71,56 +18,61 @@ public sealed record CommandOutcome(int? ExitCode, string StdOut, string StdErr,
 /// </summary>
 public static class SshService
 {
+    /// <summary>
+    /// Logs in with the server's password, and answers a keyboard-interactive prompt with it too.
+    /// </summary>
     public static ConnectionInfo BuildConnectionInfo(ServerEntry server, AppSettings settings)
     {
+        var keyboard = new KeyboardInteractiveAuthenticationMethod(server.User);
+        keyboard.AuthenticationPrompt += (_, e) =>
+        {
+            foreach (var prompt in e.Prompts)
+                prompt.Response = server.Password;
+        };
         var methods = new List<AuthenticationMethod>();
-        if (!string.IsNullOrEmpty(server.KeyPath))
-            methods.Add(new PrivateKeyAuthenticationMethod(server.Username, new PrivateKeyFile(server.KeyPath)));
-        if (!string.IsNullOrEmpty(server.Password))
-            methods.Add(new PasswordAuthenticationMethod(server.Username, server.Password));
-        if (methods.Count == 0)
-            methods.Add(new NoneAuthenticationMethod(server.Username));
-        return new ConnectionInfo(server.Host, server.Port, server.Username, [.. methods]);
+        methods.Add(new PasswordAuthenticationMethod(server.User, server.Password));
+        methods.Add(keyboard);
+        return new ConnectionInfo(server.Host, server.Port, server.User, [.. methods])
+        {
+            Timeout = TimeSpan.FromSeconds(settings.ConnectTimeoutSeconds),
+        };
     }
 
     // -- Command / script execution --------------------------------------------------
 
+    /// <summary>
+    /// Runs one command and collects its output. <see cref="AppSettings.CommandTimeoutSeconds"/>
+    /// bounds it: past that it is cancelled and the outcome says TimedOut.
+    /// </summary>
     public static Task<CommandOutcome> RunCommandAsync(ServerEntry server, AppSettings settings,
-        string command, CancellationToken ct) => Task.Run(() =>
-    {
-        using var client = new SshClient(BuildConnectionInfo(server, settings));
-        client.Connect();
-        try
-        {
-            using var cmd = client.RunCommand(command);
-            return new CommandOutcome(cmd.ExitStatus, cmd.Result, cmd.Error);
-        }
-        finally
-        {
-            try { client.Disconnect(); } catch { /* connection already gone */ }
-        }
-    }, ct);
+        string command, CancellationToken ct) => ExecuteAsync(server, settings, command, null, null, ct);
 
     /// <summary>
     /// Runs a shell script, streaming each output line to <paramref name="live"/> as it's
     /// produced. With <paramref name="sudo"/>, runs it as root via
-    /// <c>sudo -n sh -c '…'</c> — non-interactive by design (<c>-n</c>), since there's
+    /// <c>sudo -n</c> — non-interactive by design (<c>-n</c>), since there's
     /// no terminal here to answer a password prompt.
     ///
-    /// Lines starting with the job marker carry the pid and process group of the running
-    /// script; they go to <paramref name="onJob"/> instead of the output, which is what
-    /// lets <see cref="SignalJobAsync"/> interrupt the script afterwards.
+    /// The script runs in a process group of its own and first prints the job marker with its
+    /// pid and group; that line goes to <paramref name="onJob"/> instead of the output, which is
+    /// what lets <see cref="SignalJobAsync"/> interrupt the script afterwards.
     /// </summary>
     public static Task<CommandOutcome> RunScriptAsync(ServerEntry server, AppSettings settings,
         string script, bool sudo, Action<string>? live, CancellationToken ct,
-        Action<int, int>? onJob = null) => Task.Run(() =>
+        Action<int, int>? onJob = null)
+    {
+        // Under setsid the shell leads its own session and group, so its pid is the group too.
+        var command = "setsid -w sh -c " + ShellQuote("echo \"msync:job:$$:$$\"\n" + script.Replace("\r\n", "\n"));
+        return ExecuteAsync(server, settings, sudo ? "sudo -n " + command : command, live, onJob, ct);
+    }
+
+    private static Task<CommandOutcome> ExecuteAsync(ServerEntry server, AppSettings settings,
+        string command, Action<string>? live, Action<int, int>? onJob, CancellationToken ct) => Task.Run(async () =>
     {
         // Scripts may run for a long time; cancellation is the way out, and the
         // keep-alive stops an idle link from being dropped while they work.
         var info = BuildConnectionInfo(server, settings);
         info.RetryAttempts = 0;
-
-        var command = sudo ? $"sudo -n sh -c {ShellQuote(SyncScript.Numbered(script))}" : script;
         const string jobMarker = "msync:job:";
 
         using var client = new SshClient(info);
@@ -129,31 +81,36 @@ public static class SshService
         try
         {
             using var cmd = client.CreateCommand(command);
-            using var cancel = ct.Register(() => { try { cmd.CancelAsync(); } catch { } });
-            var execution = cmd.BeginExecute();
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(settings.CommandTimeoutSeconds));
+            using var stop = CancellationTokenSource.CreateLinkedTokenSource(ct, timeout.Token);
+            var execution = cmd.ExecuteAsync(stop.Token);
 
             var output = new StringBuilder();
             using (var reader = new StreamReader(cmd.OutputStream, Encoding.UTF8))
             {
                 while (reader.ReadLine() is { } line)
                 {
-                    if (line.StartsWith(jobMarker, StringComparison.Ordinal))
+                    if (onJob is not null && line.StartsWith(jobMarker, StringComparison.Ordinal))
                     {
                         var ids = line[jobMarker.Length..].Split(':', ' ');
                         if (ids.Length >= 2 && int.TryParse(ids[0], out var pid)
                             && int.TryParse(ids[1], out var group))
-                            onJob?.Invoke(pid, group);
+                            onJob(pid, group);
                         continue;
                     }
-                    output.AppendLine(line);
+                    output.Append(line).Append('\n');
                     live?.Invoke(line);
                 }
             }
 
-            cmd.EndExecute(execution);
+            var timedOut = false;
+            try { await execution; }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+            {
+                timedOut = true;
+            }
             ct.ThrowIfCancellationRequested();
-            return new CommandOutcome(cmd.ExitStatus, output.ToString(), cmd.Error,
-                                      ExitSignal: cmd.ExitSignal);
+            return new CommandOutcome(cmd.ExitStatus, output.ToString(), cmd.Error, timedOut, cmd.ExitSignal);
         }
         finally
         {
@@ -188,7 +145,8 @@ public static class SshService
     ///
     /// Files already on the remote are compared as <see cref="UploadOptions"/> says:
     /// up to date ones are left alone, others are replaced only with
-    /// <see cref="UploadOptions.Overwrite"/>.
+    /// <see cref="UploadOptions.Overwrite"/>. Each file sent, replaced or left alone gets an
+    /// output line (<c>→</c>, <c>замена (…)</c>, <c>пропуск (…)</c>).
     /// </summary>
     public static Task<UploadStats> UploadAsync(
         ServerEntry server, AppSettings settings,
@@ -199,6 +157,7 @@ public static class SshService
     {
         var info = BuildConnectionInfo(server, settings);
         using var sftp = new SftpClient(info);
+        step?.Invoke(UploadStep.Connecting);
         sftp.Connect();
 
         try
@@ -206,12 +165,11 @@ public static class SshService
             var stats = new Counters();
             var root = ResolveHome(sftp, NormalizeRemote(remoteRoot));
 
-            report("Preparing the destination…");
             var directories = new List<string> { root };
             var files = new List<(string Local, string Remote)>();
             foreach (var item in items)
             {
-                var local = item.LocalPath;
+                var local = item.FullPath;
                 if (Directory.Exists(local))
                 {
                     var top = CombineRemote(root, Path.GetFileName(Path.TrimEndingDirectorySeparator(local)));
@@ -234,37 +192,57 @@ public static class SshService
                 EnsureDirectory(sftp, dir, known, stats);
             }
 
+            if (options.MatchByHash) step?.Invoke(UploadStep.CheckingHashes);
             var scan = new Scan(options,
                 options.MatchByHash
                     ? HashRemote(server, settings, [.. files.Select(f => f.Remote)], ct)
                     : new Dictionary<string, string>(),
                 localHashes);
 
-            report($"Uploading {files.Count} files…");
-            step?.Invoke(UploadStep.Uploading);
+            // First what goes: files already there are compared, then the rest is copied.
+            if (options.MatchByDate) step?.Invoke(UploadStep.CheckingDates);
+            var plan = new List<(string Local, string Remote, FileInfo Info, string? Replaces)>();
             foreach (var (local, remote) in files)
             {
                 ct.ThrowIfCancellationRequested();
                 var localInfo = new FileInfo(local);
+                string? replaces = null;
                 if (sftp.Exists(remote))
                 {
-                    if (IsUpToDate(sftp.GetAttributes(remote), localInfo, local, remote, scan))
+                    var (same, why) = Compare(sftp.GetAttributes(remote), localInfo, local, remote, scan);
+                    if (same)
                     {
                         stats.UpToDate++;
+                        report($"пропуск ({why}) {remote}");
                         continue;
                     }
                     if (!scan.Options.Overwrite)
                     {
                         stats.Skipped++;
+                        report($"пропуск (уже есть, замена выключена) {remote}");
                         continue;
                     }
+                    replaces = why;
                 }
+                plan.Add((local, remote, localInfo, replaces));
+            }
 
-                report($"Uploading {Path.GetFileName(local)}…");
+            step?.Invoke(UploadStep.Copying);
+            foreach (var (local, remote, localInfo, replaces) in plan)
+            {
+                ct.ThrowIfCancellationRequested();
+                if (replaces is not null)
+                    report($"замена ({replaces}) {remote}");
                 using (var stream = File.OpenRead(local))
                     sftp.UploadFile(stream, remote, canOverride: true);
                 if (scan.Options.PreserveTimestamps)
-                    sftp.SetLastWriteTimeUtc(remote, localInfo.LastWriteTimeUtc);
+                {
+                    var attributes = sftp.GetAttributes(remote);
+                    attributes.LastAccessTimeUtc = localInfo.LastAccessTimeUtc;
+                    attributes.LastWriteTimeUtc = localInfo.LastWriteTimeUtc;
+                    sftp.SetAttributes(remote, attributes);
+                }
+                report("→ " + remote);
 
                 stats.Files++;
                 stats.Bytes += localInfo.Length;
@@ -286,7 +264,8 @@ public static class SshService
     /// have arrived intact. Returns the number of files verified.
     ///
     /// Remote paths are batched into as few commands as possible; a file whose remote
-    /// hash can't be read is neither counted nor deleted.
+    /// hash can't be read is neither counted nor deleted. Each such file, and each mismatch,
+    /// gets an output line.
     /// </summary>
     public static Task<int> VerifyChecksumsAsync(
         ServerEntry server, AppSettings settings,
@@ -296,7 +275,7 @@ public static class SshService
     {
         if (files.Count == 0) return 0;
 
-        report("Uploaded " + files.Count + " files; verifying checksums…");
+        report("Сверка контрольных сумм: файлов " + files.Count + "…");
         var remote = HashRemote(server, settings, [.. files.Select(f => f.RemotePath)], ct);
 
         var verified = 0;
@@ -304,15 +283,23 @@ public static class SshService
         foreach (var file in files)
         {
             ct.ThrowIfCancellationRequested();
-            if (!remote.TryGetValue(file.RemotePath, out var actual)) continue;
+            if (!remote.TryGetValue(file.RemotePath, out var actual))
+            {
+                report("НЕ СВЕРЕНО " + file.RemotePath);
+                continue;
+            }
             var expected = localHashes.GetOrAdd(file.LocalPath, HashLocalFile);
             if (actual == expected) verified++;
-            else mismatched.Add(file.RemotePath);
+            else
+            {
+                report("РАСХОЖДЕНИЕ " + file.RemotePath);
+                mismatched.Add(file.RemotePath);
+            }
         }
 
         if (mismatched.Count > 0)
         {
-            report($"{mismatched.Count} files failed verification and were removed");
+            report($"Файлы с расхождением удалены с сервера: {mismatched.Count}.");
             RunCommandAsync(server, settings, "rm -f -- " + string.Join(' ', mismatched.Select(ShellQuote)), ct)
                 .GetAwaiter().GetResult();
         }
@@ -330,7 +317,7 @@ public static class SshService
             sftp.Connect();
             try
             {
-                var entries = sftp.ListDirectory(path);
+                var entries = sftp.ListDirectory(ResolveHome(sftp, NormalizeRemote(path)));
                 return entries
                     .Where(ft => ft.Name is not "." and not "..")
                     .Select(ft => new RemoteEntry(
@@ -353,7 +340,7 @@ public static class SshService
         var info = BuildConnectionInfo(server, settings);
         using var sftp = new SftpClient(info);
         sftp.Connect();
-        try { sftp.CreateDirectory(path); }
+        try { sftp.CreateDirectory(ResolveHome(sftp, NormalizeRemote(path))); }
         finally
         {
             try { sftp.Disconnect(); } catch { }
@@ -370,7 +357,7 @@ public static class SshService
         {
             var info = BuildConnectionInfo(server, settings);
             var none = new NoneAuthenticationMethod(info.Username);
-            using var client = new SshClient(new ConnectionInfo(info.Host, info.Port, info.Username, none));
+            using var client = new SshClient(new ConnectionInfo(info.Host, info.Port, info.Username, none) { Timeout = info.Timeout });
             try { client.Connect(); }
             catch (SshAuthenticationException) { /* expected: the refusal carries the list */ }
             finally
@@ -392,16 +379,17 @@ public static class SshService
         catch { return []; }
     }
 
+    /// <summary>Plain words for the usual failures; anything else keeps its own message.</summary>
     public static string Describe(Exception ex, ServerEntry server)
     {
         return ex switch
         {
-            SshException s when s.Message.Contains("auth", StringComparison.OrdinalIgnoreCase)
-                => $"Authentication failed ({server.AuthSummary}) — check your keys or password.",
-            SocketException
-              or OperationCanceledException
-              or InvalidOperationException
-              or TimeoutException => SshAdvisor.GenericFailure,
+            SshAuthenticationException
+                => $"Сервер не принял вход пользователя {server.User}: проверьте имя и пароль.",
+            SocketException => $"Сервер {server.Host}:{server.Port} недоступен.",
+            SshOperationTimeoutException
+              or TimeoutException => $"Сервер {server.Host}:{server.Port} не ответил вовремя.",
+            OperationCanceledException => "Отменено.",
             _ => ex.Message,
         };
     }
@@ -449,16 +437,20 @@ public static class SshService
         stats.Dirs++;
     }
 
-    private static bool IsUpToDate(SftpFileAttributes remote, FileInfo local, string localPath,
+    /// <summary>Whether the remote file is up to date, and the words for why it is or isn't.</summary>
+    private static (bool Same, string Why) Compare(SftpFileAttributes remote, FileInfo local, string localPath,
         string remotePath, Scan scan)
     {
-        if (!scan.Options.Matching || remote.Size != local.Length) return false;
+        if (!scan.Options.Matching) return (false, "сверка выключена");
+        if (remote.Size != local.Length) return (false, "другой размер");
         if (scan.Options.MatchByDate
             && Math.Abs((remote.LastWriteTimeUtc - local.LastWriteTimeUtc).TotalSeconds) < 1)
-            return true;
-        return scan.Options.MatchByHash
+            return (true, "та же дата");
+        if (scan.Options.MatchByHash
             && scan.RemoteHashes.TryGetValue(remotePath, out var hash)
-            && hash == scan.LocalHash(localPath);
+            && hash == scan.LocalHash(localPath))
+            return (true, "то же содержимое");
+        return (false, scan.Options.MatchByHash ? "другое содержимое" : "другая дата");
     }
 
     private static string HashLocalFile(string path)

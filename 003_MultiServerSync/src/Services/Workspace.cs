@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.Windows;
 using MultiServerSync.Core;
@@ -10,7 +11,7 @@ public sealed partial class Workspace : ObservableObject
 {
     private static readonly string[] ListProperties =
     [
-        nameof(SelectedServers), nameof(CopyTargets), nameof(CommandTargets), nameof(PaneTitle),
+        nameof(SelectedServers), nameof(CopyTargets), nameof(CommandTargets), nameof(PaneTitle), nameof(IsBusy),
         nameof(SelectionInfo), nameof(PaneEmptyHintVisibility), nameof(TargetsInfo), nameof(CommandTargetsInfo),
         nameof(CommandSizeInfo), nameof(AllItemsSelected), nameof(AllServersSelected), nameof(TabCounts),
     ];
@@ -35,15 +36,9 @@ public sealed partial class Workspace : ObservableObject
         Id = id;
         Title = title;
         IsMain = isMain;
-        CopyBatch = new OperationBatch(Servers, this);
-        CommandBatch = new OperationBatch(Servers, this);
-        CheckBatch = new OperationBatch(CopyServers, this);
-        SummaryBatch = new OperationBatch(Servers, this);
         ResultsBatch = SummaryBatch;
 
         Items.CollectionChanged += (_, _) => { RaiseListProperties(); RaiseSection(); };
-        CopyServers.CollectionChanged += (_, _) => RaiseListProperties();
-        CommandServers.CollectionChanged += (_, _) => RaiseListProperties();
         Servers.CollectionChanged += (_, _) => { RaiseListProperties(); RaiseSection(); };
     }
 
@@ -51,21 +46,35 @@ public sealed partial class Workspace : ObservableObject
     public bool IsMain { get; }
     public bool CanClose => !IsMain;   // the main tab stays; every other tab can be closed
 
-    public string Title { get => _title; set => Set(ref _title, value); }
-    public ObservableCollection<ServerCheck> CopyServers { get; } = [];
-    public ObservableCollection<ServerCheck> CommandServers { get; } = [];
-    /// <summary>All servers, independent of the copy and command panes.</summary>
+    /// <summary>The batches carry the title too, so a summary can name the tab of each result.</summary>
+    public string Title
+    {
+        get => _title;
+        set
+        {
+            if (Set(ref _title, value))
+                CopyBatch.Scope = CommandBatch.Scope = CheckBatch.Scope = SummaryBatch.Scope = value;
+        }
+    }
+    /// <summary>All servers with this tab's checks; the checked ones are the targets of every run.</summary>
     public ObservableCollection<ServerCheck> Servers => _allServers;
     public ObservableCollection<TransferItem> Items { get; } = [];
-    public OperationBatch CopyBatch { get; }
-    public OperationBatch CommandBatch { get; }
-    public OperationBatch CheckBatch { get; }
-    public OperationBatch SummaryBatch { get; }
-    public OperationBatch ResultsBatch { get; }
-    public void ShowSummary(IReadOnlyList<OperationBatch> sources, string what) => SummaryBatch.Load(sources, what);
+    public OperationBatch CopyBatch { get; } = new();
+    public OperationBatch CommandBatch { get; } = new();
+    public OperationBatch CheckBatch { get; } = new();
+    public OperationBatch SummaryBatch { get; } = new();
+
+    /// <summary>The batch the output panel shows: the last run's, or the summary.</summary>
+    public OperationBatch ResultsBatch { get => field; private set => Set(ref field, value); }
+
+    public void ShowSummary(IReadOnlyList<OperationBatch> sources, string what)
+    {
+        SummaryBatch.Load(sources, what);
+        ResultsBatch = SummaryBatch;
+    }
 
     /// <summary>The remote destination folder shared by every pane.</summary>
-    public string RemotePath { get => _remotePath; set { if (Set(ref _remotePath, FileActions.NormalizeRemotePath(value ?? ""))) RaiseListProperties(); } }
+    public string RemotePath { get => _remotePath; set { if (Set(ref _remotePath, SshService.NormalizeRemote(value ?? ""))) RaiseListProperties(); } }
     public bool OverwriteFiles { get => _overwriteFiles; set => Set(ref _overwriteFiles, value); }
     public bool PreserveTimestamps { get => _preserveTimestamps; set => Set(ref _preserveTimestamps, value); }
     public bool VerifyChecksums { get => _verifyChecksums; set => Set(ref _verifyChecksums, value); }
@@ -83,9 +92,9 @@ public sealed partial class Workspace : ObservableObject
     /// <summary>Servers checked in the general server list.</summary>
     public IReadOnlyList<ServerEntry> SelectedServers => Servers.Where(c => c.IsSelected).Select(c => c.Server).ToList();
     /// <summary>Servers selected for file copies and checks.</summary>
-    public IReadOnlyList<ServerEntry> CopyTargets => CopyServers.Where(c => c.IsSelected).Select(c => c.Server).ToList();
+    public IReadOnlyList<ServerEntry> CopyTargets => SelectedServers;
     /// <summary>Servers selected for SSH command execution.</summary>
-    public IReadOnlyList<ServerEntry> CommandTargets => CommandServers.Where(c => c.IsSelected).Select(c => c.Server).ToList();
+    public IReadOnlyList<ServerEntry> CommandTargets => SelectedServers;
 
     public string PaneTitle => $"{(IsMain ? "Main pane" : Title)} ({Servers.Count})";
     public string SelectionInfo => SelectedServers.Count == 0 ? "No server selected"
@@ -97,15 +106,15 @@ public sealed partial class Workspace : ObservableObject
     public string CommandTargetsInfo { get; private set; } = "";
 
     /// <summary>
-    /// Total size of the selected items in the file list. Empty while nothing is selected. Items without a
-    /// known size are measured here and the result is cached on the item.
+    /// Total size of the selected items in the file list. Empty while nothing is selected. Items of
+    /// unknown size count as zero.
     /// </summary>
     public string CommandSizeInfo
     {
         get
         {
             var items = Items.Where(i => i.IsSelected).ToList();
-            return items.Count == 0 ? "" : Lang.Format("Selected total: {0}", FileActions.FormatSize(items.Sum(i => i.DataBytes ??= FileActions.GetPathSize(i.Path))));
+            return items.Count == 0 ? "" : $"Selected total: {TransferItem.Format(items.Sum(i => Math.Max(0, i.SizeBytes)))}";
         }
     }
 
@@ -132,19 +141,19 @@ public sealed partial class Workspace : ObservableObject
     public string StatusTooltip { get; private set; } = "";
     public string TabCounts { get; private set; } = "";
 
-    public void RaiseTabCounts() => OnPropertyChanged(nameof(TabCounts));
-    public void RaiseSection() => OnPropertyChanged(null);
+    public void RaiseTabCounts() => Raise(nameof(TabCounts));
+    public void RaiseSection() => Raise(null);
 
     public string TabTooltip { get; private set; } = "";
     public WorkspaceStatus Status { get; private set; }
     public bool HasStatus { get; private set; }
-    public bool IsBusy { get; private set; }
+    public bool IsBusy => CopyBatch.IsRunning || CommandBatch.IsRunning || CheckBatch.IsRunning;
     public bool IsActive { get; internal set; }   // set by the shell; only the selected tab runs at full opacity
     public bool IsTabDimmed => !IsActive && HasStatus;
     public double TabOpacity => IsActive ? 1.0 : HasStatus ? 0.55 : 0.32;
     public bool IsTabPickable => IsActive || HasStatus;
 
-    public void RaiseDim() { RaiseListProperties(); OnPropertyChanged(null); }
+    public void RaiseDim() { RaiseListProperties(); Raise(null); }
 
     /// <summary>
     /// Adopt the global server list in every pane: checkbox state is preserved by server ID, new servers
@@ -153,8 +162,6 @@ public sealed partial class Workspace : ObservableObject
     public void SyncServers(IList<ServerEntry> all)
     {
         SyncChecks(_allServers, all);
-        SyncChecks(CopyServers, all);
-        SyncChecks(CommandServers, all);
         RaiseListProperties();
     }
 
@@ -164,8 +171,6 @@ public sealed partial class Workspace : ObservableObject
         var wanted = ids.ToHashSet();
         foreach (var check in Servers) check.IsSelected = wanted.Contains(check.Server.Id);
     }
-
-    public void SelectCommandServers(IEnumerable<string> ids) { var wanted = ids.ToHashSet(); foreach (var check in CommandServers) check.IsSelected = wanted.Contains(check.Server.Id); }
 
     public void ToggleAllServers()
     {
@@ -177,14 +182,13 @@ public sealed partial class Workspace : ObservableObject
     /// <returns>The number of paths added (duplicates are skipped).</returns>
     public int AddPaths(IEnumerable<string> paths)
     {
-        var existing = Items.Select(i => i.NormPath).ToHashSet();
+        var existing = Items.Select(i => i.FullPath).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var added = 0;
 
         foreach (var path in paths)
         {
             var item = new TransferItem(path);
-            if (!existing.Add(item.NormPath)) continue;
-            item.ProbeDisk();
+            if (!existing.Add(item.FullPath)) continue;
             Items.Add(item);
             added++;
         }
@@ -202,147 +206,145 @@ public sealed partial class Workspace : ObservableObject
         foreach (var item in Items) item.IsSelected = !all;
     }
 
-    /// <summary>Measures missing local item sizes in the background and updates item/selection totals once.</summary>
+    /// <summary>Measures the local items again in the background and updates item/selection totals once.</summary>
     public async Task RefreshItemsInfoAsync()
     {
-        var missing = Items.Where(i => i.DataBytes is null).ToList();
-        if (missing.Count == 0) { RaiseListProperties(); return; }
-        await Task.Run(() => Parallel.ForEach(missing, new() { MaxDegreeOfParallelism = 4 },
-            i => i.DataBytes ??= FileActions.GetPathSize(i.Path)));
+        var items = Items.ToList();
+        await Task.Run(() => Parallel.ForEach(items, new() { MaxDegreeOfParallelism = 4 }, i => i.Refresh()));
         RaiseListProperties();
     }
 
     /// <summary>Upload the selected items to the selected copy targets. Copies only; no commands are executed.</summary>
-    public async Task<bool> RunCopyAsync()
+    public Task<bool> RunCopyAsync()
     {
         var targets = CopyTargets;
         var payload = Items.Where(i => i.IsSelected).ToList();
 
         if (targets.Count == 0)
-        {
-            ShowStatus("!", Lang.S("Copy command cannot run because no server is selected."), WorkspaceStatus.Error);
-            return false;
-        }
+            return Decline("Копирование не начато: не отмечен ни один сервер.");
         if (payload.Count == 0)
-        {
-            ShowStatus("!", Lang.S("Select one or more objects in the file list to copy first."), WorkspaceStatus.Error);
-            return false;
-        }
+            return Decline("Копирование не начато: в списке файлов ничего не отмечено.");
+        if (CopyBatch.IsRunning)
+            return Decline("Копирование не начато: предыдущее ещё идёт.");
 
         var settings = Settings;
         var remotePath = RemotePath;
         var verify = VerifyChecksums;
-        var options = new UploadOptions
-        {
-            Overwrite = OverwriteFiles,
-            PreserveTimestamps = PreserveTimestamps,
-            MatchByDate = MatchByDate,
-            MatchByHash = MatchByHash,
-            SendEverything = SendEverything,
-            SendMissingOnly = SendMissingOnly,
-            SendByDate = SendByDate,
-            SendByHash = SendByHash,
-        };
+        var options = new UploadOptions(OverwriteFiles, PreserveTimestamps, MatchByDate, MatchByHash);
+        var localHashes = new ConcurrentDictionary<string, string>();
+        settings.PushHistory(settings.RemotePathHistory, remotePath);
+        AppState.Current.SaveSettings();
 
-        IsBusy = true;
-        ShowStatus("…", Lang.S("Copying files …"), WorkspaceStatus.Running);
-        try
+        return RunAsync(CopyBatch, "копирование", targets, async (server, result, ct) =>
         {
-            await CopyBatch.RunAsync(Lang.S("Copy files"), targets, settings.MaxParallel, async (server, result, ct) =>
-            {
-                var stats = await SshService.UploadAsync(server, payload, remotePath, options, settings, line => result.Append(line), ct);
-                result.Status = stats.NotSent > 0 ? OperationStatus.Failed
-                    : stats.Sent == 0 && stats.Skipped > 0 ? OperationStatus.Skipped
-                    : OperationStatus.Success;
-                result.Message = Lang.Format("{0} sent · {1} skipped · {2} not sent", stats.Sent, stats.Skipped, stats.NotSent);
-                if (verify && stats.NotSent == 0)
+            var stats = await SshService.UploadAsync(server, settings, payload, remotePath, options, localHashes,
+                result.Append, ct, step => result.Message = step switch
                 {
-                    var mismatches = await SshService.VerifyAsync(server, payload, remotePath, settings, ct);
-                    if (mismatches > 0)
-                    {
-                        result.Status = OperationStatus.Warning;
-                        result.Message = Lang.Format("{0} file(s) differ after the upload", mismatches);
-                    }
+                    UploadStep.Connecting => "подключение",
+                    UploadStep.CheckingHashes => "сверка содержимого",
+                    UploadStep.CheckingDates => "сверка дат",
+                    _ => "копирование",
+                });
+            var message = $"отправлено {stats.FilesSent} · актуальных {stats.FilesUpToDate} · пропущено {stats.FilesSkipped}";
+            if (verify && stats.Files.Count > 0)
+            {
+                result.Message = "сверка контрольных сумм";
+                var verified = await SshService.VerifyChecksumsAsync(server, settings, stats.Files, localHashes, result.Append, ct);
+                if (verified < stats.Files.Count)
+                {
+                    result.Status = OperationStatus.Failed;
+                    message += $" · не сошлось с контрольной суммой: {stats.Files.Count - verified}";
                 }
-            });
-        }
-        finally
-        {
-            IsBusy = false;
-            OnPropertyChanged(nameof(IsBusy));
-        }
-        return FinishRun(CopyBatch);
+            }
+            result.Message = message;
+        });
     }
 
     /// <summary>Run the command, with or without sudo, on the selected command targets.</summary>
-    public async Task<bool> RunCommandAsync()
+    public Task<bool> RunCommandAsync()
     {
         var targets = CommandTargets;
         var command = CommandText.Trim();
 
         if (targets.Count == 0)
-        {
-            ShowStatus("!", Lang.S("The command cannot be started because no server is selected."), WorkspaceStatus.Error);
-            return false;
-        }
+            return Decline("Команда не запущена: не отмечен ни один сервер.");
         if (command.Length == 0)
-        {
-            ShowStatus("!", Lang.S("Enter a command first."), WorkspaceStatus.Error);
-            return false;
-        }
+            return Decline("Команда не запущена: сначала введите команду.");
+        if (CommandBatch.IsRunning)
+            return Decline("Команда не запущена: предыдущая ещё выполняется.");
 
         var settings = Settings;
         var useSudo = UseSudo;
+        settings.PushHistory(settings.CommandHistory, CommandText);
+        AppState.Current.SaveSettings();
+        CommandBatch.UsedSudo = useSudo;
 
-        IsBusy = true;
-        ShowStatus("…", Lang.S("Running command …"), WorkspaceStatus.Running);
-        try
+        return RunAsync(CommandBatch, "команда", targets, async (server, result, ct) =>
         {
-            await CommandBatch.RunAsync(Lang.S("Run command"), targets, settings.MaxParallel, async (server, result, ct) =>
-            {
-                var outcome = await SshService.RunCommandAsync(server, command, useSudo, settings.CommandTimeoutSeconds, line => result.Append(line), ct);
-                result.Status = outcome.ExitCode == 0 ? OperationStatus.Success : OperationStatus.Failed;
-                result.Message = Lang.Format("Exit {0}", outcome.ExitCode);
-            });
-        }
-        finally
-        {
-            IsBusy = false;
-            OnPropertyChanged(nameof(IsBusy));
-        }
-        return FinishRun(CommandBatch);
+            var outcome = await SshService.RunScriptAsync(server, settings, command, useSudo, result.Append, ct,
+                (pid, group) => { result.RemotePid = pid; result.RemoteGroup = group; });
+            result.Append(outcome.StdErr);
+            result.Status = outcome.ExitCode == 0 && outcome.Interruption is null ? OperationStatus.Success : OperationStatus.Failed;
+            result.Message = outcome.Interruption ?? $"код выхода {outcome.ExitCode}";
+        });
     }
 
     /// <summary>Checks that each selected copy target answers over SSH.</summary>
-    public async Task<bool> RunCheckAsync()
+    public Task<bool> RunCheckAsync()
     {
         var targets = CopyTargets;
 
         if (targets.Count == 0)
-        {
-            ShowStatus("!", Lang.S("Check command cannot run because no server is selected."), WorkspaceStatus.Error);
-            return false;
-        }
+            return Decline("Проверка не начата: не отмечен ни один сервер.");
+        if (CheckBatch.IsRunning)
+            return Decline("Проверка не начата: предыдущая ещё идёт.");
 
         var settings = Settings;
 
-        IsBusy = true;
-        ShowStatus("…", Lang.S("Checking servers …"), WorkspaceStatus.Running);
-        try
+        return RunAsync(CheckBatch, "проверка", targets, async (server, result, ct) =>
         {
-            await CheckBatch.RunAsync(Lang.S("Check servers"), targets, settings.MaxParallel, async (server, result, ct) =>
-            {
-                var outcome = await SshService.CheckAsync(server, settings.ConnectTimeoutSeconds, ct);
-                result.Status = outcome.ExitCode == 0 ? OperationStatus.Success : OperationStatus.Failed;
-                result.Message = outcome.Output.Trim();
-            });
-        }
-        finally
+            var outcome = await SshService.RunCommandAsync(server, settings, "uname -a", ct);
+            result.Append(outcome.StdOut);
+            result.Append(outcome.StdErr);
+            result.Status = outcome.ExitCode == 0 ? OperationStatus.Success : OperationStatus.Failed;
+            result.Message = outcome.StdOut.Trim();
+        });
+    }
+
+    private static AppSettings Settings => AppState.Current.Settings;
+
+    /// <summary>The tab declines a run at once: the reason goes to the log, which is shown.</summary>
+    private Task<bool> Decline(string reason)
+    {
+        AppLog.Warn(reason, Title);
+        AppState.Current.RequestLog();
+        return Task.FromResult(false);
+    }
+
+    /// <summary>Shows the batch in the output panel, runs it and sets the tab's status from its results.</summary>
+    private async Task<bool> RunAsync(OperationBatch batch, string title, IReadOnlyList<ServerEntry> targets, ServerWork work)
+    {
+        AppState.Current.RequestTerminal();
+        ResultsBatch = batch;
+        ShowStatus("…", title + ": серверов " + targets.Count, WorkspaceStatus.Running);
+        AppLog.Info($"Начато: {title}, серверов {targets.Count}.", Title);
+
+        await batch.RunAsync(title, targets, Settings.MaxParallel, work);
+
+        var succeeded = batch.Results.Count(r => r.Status == OperationStatus.Success);
+        var total = batch.Results.Count;
+        var tally = $"{title}: успешно {succeeded} из {total}.";
+        if (succeeded == total)
         {
-            IsBusy = false;
-            OnPropertyChanged(nameof(IsBusy));
+            ShowStatus("✓", tally, WorkspaceStatus.Success);
+            AppLog.Success(tally, Title);
         }
-        return FinishRun(CheckBatch);
+        else
+        {
+            ShowStatus("!", tally, succeeded == 0 ? WorkspaceStatus.Failed : WorkspaceStatus.Partial);
+            AppLog.Warn(tally, Title);
+        }
+        return true;
     }
 
     public void ShowStatus(string badge, string caption, WorkspaceStatus kind, string? tooltip = null)
@@ -354,7 +356,7 @@ public sealed partial class Workspace : ObservableObject
         TabTooltip = string.IsNullOrEmpty(StatusTooltip) ? Title : $"{Title}: {StatusTooltip}";
         Status = kind;
         HasStatus = true;
-        OnPropertyChanged(null);
+        Raise(null);
     }
 
     public void ClearStatus()
@@ -366,22 +368,24 @@ public sealed partial class Workspace : ObservableObject
         TabTooltip = Title;
         Status = default;
         HasStatus = false;
-        OnPropertyChanged(null);
+        Raise(null);
     }
 
     public WorkspaceState ToState() => new()
     {
         Id = Id,
         Title = Title,
+        IsMain = IsMain,
         RemotePath = RemotePath,
         CommandText = CommandText,
         UseSudo = UseSudo,
         OverwriteFiles = OverwriteFiles,
         PreserveTimestamps = PreserveTimestamps,
         VerifyChecksums = VerifyChecksums,
-        Items = Items.Select(i => new SavedTransferItem { Path = i.Path, IsSelected = i.IsSelected }).ToList(),
-        CopyServerIds = CopyServers.Where(c => c.IsSelected).Select(c => c.Server.Id).ToList(),
-        CommandServerIds = CommandServers.Where(c => c.IsSelected).Select(c => c.Server.Id).ToList(),
+        MatchByDate = MatchByDate,
+        MatchByHash = MatchByHash,
+        CopyList = Items.Select(i => new SavedTransferItem { Path = i.FullPath, IsSelected = i.IsSelected }).ToList(),
+        SelectedServerIds = SelectedServers.Select(s => s.Id).ToList(),
     };
 
     public void Restore(WorkspaceState state)
@@ -393,14 +397,14 @@ public sealed partial class Workspace : ObservableObject
         OverwriteFiles = state.OverwriteFiles;
         PreserveTimestamps = state.PreserveTimestamps;
         VerifyChecksums = state.VerifyChecksums;
+        MatchByDate = state.MatchByDate;
+        MatchByHash = state.MatchByHash;
 
         Items.Clear();
-        foreach (var saved in state.Items)
+        foreach (var saved in state.CopyList)
             Items.Add(new TransferItem(saved.Path) { IsSelected = saved.IsSelected });
 
-        var copyIds = state.CopyServerIds.ToHashSet();
-        foreach (var check in CopyServers) check.IsSelected = copyIds.Contains(check.Server.Id);
-        SelectCommandServers(state.CommandServerIds);
+        SelectServers(state.SelectedServerIds);
     }
 
     private void SyncChecks(ObservableCollection<ServerCheck> checks, IList<ServerEntry> all)
@@ -415,22 +419,13 @@ public sealed partial class Workspace : ObservableObject
         }
     }
 
-    private bool FinishRun(OperationBatch batch)
-    {
-        var succeeded = batch.AllSucceeded;
-        ShowStatus(succeeded ? "✓" : "!",
-            succeeded ? Lang.S("Completed.") : Lang.S("Completed with errors."),
-            succeeded ? WorkspaceStatus.Success : WorkspaceStatus.Error);
-        return succeeded;
-    }
-
     private void RaiseListProperties()
     {
         var copyTargets = CopyTargets;
         var commandTargets = CommandTargets;
-        TargetsInfo = copyTargets.Count == 0 ? "" : Lang.Format("{0} item(s) → {1} server(s)", Items.Count(i => i.IsSelected), copyTargets.Count);
-        CommandTargetsInfo = commandTargets.Count == 0 ? "" : Lang.Format("{0} server(s)", commandTargets.Count);
+        TargetsInfo = copyTargets.Count == 0 ? "" : $"{Items.Count(i => i.IsSelected)} item(s) → {copyTargets.Count} server(s)";
+        CommandTargetsInfo = commandTargets.Count == 0 ? "" : $"{commandTargets.Count} server(s)";
         TabCounts = Items.Count == 0 ? "" : Items.Count.ToString();
-        foreach (var name in ListProperties) OnPropertyChanged(name);
+        foreach (var name in ListProperties) Raise(name);
     }
 }

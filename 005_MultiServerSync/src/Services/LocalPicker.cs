@@ -203,6 +203,12 @@ public static partial class LocalPicker
         void GetSelectedItems(out IShellItemArray items);
     }
 
+    /// <summary>The shell's file-open dialog, created through COM.</summary>
+    [ComImport, Guid("DC1C5A9C-E88A-4dde-A5A1-60F82A20AEF7"), ClassInterface(ClassInterfaceType.None)]
+    private class FileOpenDialogRcw
+    {
+    }
+
     [ComImport, Guid("b63ea76d-1f85-456f-a19c-48159efa858b"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface IShellItemArray
     {

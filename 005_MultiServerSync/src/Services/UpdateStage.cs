@@ -13,4 +13,5 @@ public enum UpdateStage
     Ready,
     UpToDate,
     Failed,
+    Cancelled,
 }
