@@ -72,7 +72,6 @@ public static class SshService
         // Scripts may run for a long time; cancellation is the way out, and the
         // keep-alive stops an idle link from being dropped while they work.
         var info = BuildConnectionInfo(server, settings);
-        info.RetryAttempts = 0;
         const string jobMarker = "msync:job:";
 
         using var client = new SshClient(info);
@@ -359,7 +358,13 @@ public static class SshService
             var none = new NoneAuthenticationMethod(info.Username);
             using var client = new SshClient(new ConnectionInfo(info.Host, info.Port, info.Username, none) { Timeout = info.Timeout });
             try { client.Connect(); }
-            catch (SshAuthenticationException) { /* expected: the refusal carries the list */ }
+            catch (SshAuthenticationException refusal)
+            {
+                // Expected: SSH.NET offers "none" itself first, and its refusal ends with the
+                // list the server allows, as in "… (password,keyboard-interactive)."
+                var open = refusal.Message.LastIndexOf('(');
+                if (open >= 0) return refusal.Message[(open + 1)..].TrimEnd('.', ')').Split(',');
+            }
             finally
             {
                 try { client.Disconnect(); } catch { }

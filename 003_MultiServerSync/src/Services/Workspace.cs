@@ -137,7 +137,8 @@ public sealed partial class Workspace : ObservableObject
     public string StatusBadge { get; private set; } = "";
     /// <summary>Human-readable sentence beside the badge.</summary>
     public string StatusCaption { get; private set; } = "";
-    public Visibility StatusCaptionVisibility { get; private set; } = Visibility.Collapsed;
+    /// <summary>Derived rather than stored: a stored WPF value would tie the tab itself to WPF.</summary>
+    public Visibility StatusCaptionVisibility => string.IsNullOrEmpty(StatusCaption) ? Visibility.Collapsed : Visibility.Visible;
     public string StatusTooltip { get; private set; } = "";
     public string TabCounts { get; private set; } = "";
 
@@ -351,7 +352,6 @@ public sealed partial class Workspace : ObservableObject
     {
         StatusBadge = badge;
         StatusCaption = caption;
-        StatusCaptionVisibility = string.IsNullOrEmpty(caption) ? Visibility.Collapsed : Visibility.Visible;
         StatusTooltip = tooltip ?? caption;
         TabTooltip = string.IsNullOrEmpty(StatusTooltip) ? Title : $"{Title}: {StatusTooltip}";
         Status = kind;
@@ -363,7 +363,6 @@ public sealed partial class Workspace : ObservableObject
     {
         StatusBadge = "";
         StatusCaption = "";
-        StatusCaptionVisibility = Visibility.Collapsed;
         StatusTooltip = "";
         TabTooltip = Title;
         Status = default;
