@@ -63,9 +63,10 @@ public static class SshService
     {
         // Under setsid the shell leads its own session and group, so its pid is the group too.
         var command = "setsid -w sh -c " + ShellQuote("echo \"msync:job:$$:$$\"\n" + script.Replace("\r\n", "\n"));
-        return ExecuteAsync(server, settings, sudo ? "sudo -n " + command : command, live, onJob, ct);
+        return ExecuteAsync(server, settings, sudo ? "sudo -n " + command : command, live, onJob ?? ((_, _) => { }), ct);
     }
 
+    /// <summary>Runs a command under the command timeout; with <paramref name="onJob"/>, job marker lines go there instead of the output.</summary>
     private static Task<CommandOutcome> ExecuteAsync(ServerEntry server, AppSettings settings,
         string command, Action<string>? live, Action<int, int>? onJob, CancellationToken ct) => Task.Run(async () =>
     {
