@@ -11,7 +11,7 @@ public sealed partial class Workspace : ObservableObject
 {
     private static readonly string[] ListProperties =
     [
-        nameof(SelectedServers), nameof(CopyTargets), nameof(CommandTargets), nameof(PaneTitle), nameof(IsBusy),
+        nameof(SelectedServers), nameof(CopyTargets), nameof(CommandTargets), nameof(PaneTitle),
         nameof(SelectionInfo), nameof(PaneEmptyHintVisibility), nameof(TargetsInfo), nameof(CommandTargetsInfo),
         nameof(CommandSizeInfo), nameof(AllItemsSelected), nameof(AllServersSelected), nameof(TabCounts),
     ];
