@@ -9,6 +9,6 @@ public static class ClipboardText
         // The clipboard can be held by another process; failure is logged and reported as false
         // instead of thrown.
         try { Clipboard.SetText(text); return true; }
-        catch (Exception ex) { AppLog.Error($"Couldn't copy to the clipboard — {ex.Message}"); return false; }
+        catch (Exception ex) { AppLog.Error($"Не удалось скопировать в буфер обмена — {ex.Message}"); return false; }
     }
 }

@@ -17,5 +17,5 @@ public sealed class RemoteRelease
     public string? Built { get; init; }
     public string? PackageUrl { get; init; }
 
-    public string Caption => string.IsNullOrEmpty(Built) ? $"Version {Version}" : $"Version {Version}  ·  built {Built}";
+    public string Caption => string.IsNullOrEmpty(Built) ? Version : $"{Version}  ·  собрано {Built}";
 }
