@@ -99,19 +99,35 @@ public class OperationBatchTests
     }
 
     [Fact]
-    public async Task SummaryShowsEachTabsResultsUnderItsTitle()
+    public async Task SummaryShowsEachTabsResultsUnderItsTitleAndCancelsAndRetriesThem()
     {
         var first = new OperationBatch { Scope = "Главная" };
         var second = new OperationBatch { Scope = "Вторая" };
-        await first.RunAsync("копирование", Servers(1), 1, (_, r, _) => { r.Append("первый"); return Task.CompletedTask; });
-        await second.RunAsync("копирование", Servers(2), 1, (_, _, _) => Task.CompletedTask);
+        var attempts = 0;
+        await first.RunAsync("копирование", Servers(1), 1, (_, r, _) =>
+        {
+            r.Append("первый");
+            return ++attempts == 1 ? throw new IOException("сбой") : Task.CompletedTask;
+        });
+        var blocking = true;
+        var running = second.RunAsync("копирование", Servers(2), 1,
+            (_, _, ct) => blocking ? Task.Delay(Timeout.Infinite, ct) : Task.CompletedTask);
 
         var summary = new OperationBatch();
         summary.Load([first, second], "копирование");
 
         Assert.Equal(["Главная", "Вторая", "Вторая"], summary.Results.Select(r => r.Scope));
         var transcript = summary.BuildTranscript();
-        Assert.Contains("Главная · s1 (127.0.0.1:22) — успешно", transcript);
+        Assert.Contains("Главная · s1 (127.0.0.1:22) — ошибка", transcript);
         Assert.Contains("первый", transcript);
+
+        summary.Cancel();
+        await running.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.All(summary.Results.Skip(1), r => Assert.Equal(OperationStatus.Cancelled, r.Status));
+
+        blocking = false;
+        await summary.RetryFailedAsync(1);
+        Assert.Equal(2, attempts);
+        Assert.All(summary.Results, r => Assert.Equal(OperationStatus.Success, r.Status));
     }
 }

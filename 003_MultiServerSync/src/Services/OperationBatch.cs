@@ -18,6 +18,7 @@ public sealed partial class OperationBatch : ObservableObject
 {
     private CancellationTokenSource? _cancellation;
     private ServerWork? _work;
+    private IReadOnlyList<OperationBatch> _sources = [];
     private string _operationName = "";
     private bool _isRunning;
     private bool _usedSudo;
@@ -69,14 +70,21 @@ public sealed partial class OperationBatch : ObservableObject
         }));
     }
 
-    /// <summary>Stops the running batch: results not yet finished end as cancelled.</summary>
-    public void Cancel() => _cancellation?.Cancel();
+    /// <summary>Stops the running batch (a summary stops its sources): results not yet finished
+    /// end as cancelled.</summary>
+    public void Cancel()
+    {
+        _cancellation?.Cancel();
+        foreach (var source in _sources) source.Cancel();
+    }
 
-    /// <summary>The summary of several tabs' runs: their results, each marked with its tab.</summary>
+    /// <summary>The summary of several tabs' runs: their results, each marked with its tab.
+    /// Cancel and retry pass to the sources.</summary>
     public void Load(IReadOnlyList<OperationBatch> sources, string operationName)
     {
         _operationName = operationName;
         _work = null;
+        _sources = sources;
         Results.Clear();
         foreach (var source in sources)
             foreach (var result in source.Results)
@@ -108,10 +116,15 @@ public sealed partial class OperationBatch : ObservableObject
 
     /// <summary>
     /// Runs the batch again over just the servers whose results failed or were cancelled
-    /// — the rest are skipped outright.
+    /// — the rest are skipped outright. A summary has each source retry its own.
     /// </summary>
     public async Task RetryFailedAsync(int maxParallel)
     {
+        if (_sources.Count > 0)
+        {
+            await Task.WhenAll(_sources.Select(source => source.RetryFailedAsync(maxParallel)));
+            return;
+        }
         if (IsRunning || _work is null) return;
 
         var failed = Results.Where(result => result.Status is OperationStatus.Failed or OperationStatus.Cancelled)
