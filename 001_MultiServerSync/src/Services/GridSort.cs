@@ -14,14 +14,10 @@ public static class GridSort
         if (string.IsNullOrEmpty(key))
             return;
 
-        if (AppState.Current.Settings.GridSort.TryGetValue(key, out var saved)
-            && saved.Split(':') is [var member, var text]
-            && Enum.TryParse<ListSortDirection>(text, out var direction))
-        {
-            grid.Items.SortDescriptions.Add(new SortDescription(member, direction));
-            foreach (var column in grid.Columns.Where(c => c.SortMemberPath == member))
-                column.SortDirection = direction;
-        }
+        Restore(grid, key);
+        // The grid clears its sort whenever its ItemsSource changes, so the saved one goes back then.
+        DependencyPropertyDescriptor.FromProperty(ItemsControl.ItemsSourceProperty, typeof(DataGrid))
+            .AddValueChanged(grid, (_, _) => Restore(grid, key));
 
         grid.Sorting += (_, e) =>
         {
@@ -31,5 +27,18 @@ public static class GridSort
                 : ListSortDirection.Ascending;
             AppState.Current.Settings.GridSort[key] = e.Column.SortMemberPath + ":" + next;
         };
+    }
+
+    private static void Restore(DataGrid grid, string key)
+    {
+        if (AppState.Current.Settings.GridSort.TryGetValue(key, out var saved)
+            && saved.Split(':') is [var member, var text]
+            && Enum.TryParse<ListSortDirection>(text, out var direction))
+        {
+            grid.Items.SortDescriptions.Clear();
+            grid.Items.SortDescriptions.Add(new SortDescription(member, direction));
+            foreach (var column in grid.Columns.Where(c => c.SortMemberPath == member))
+                column.SortDirection = direction;
+        }
     }
 }
