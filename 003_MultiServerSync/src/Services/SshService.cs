@@ -29,10 +29,8 @@ public static class SshService
             foreach (var prompt in e.Prompts)
                 prompt.Response = server.Password;
         };
-        var methods = new List<AuthenticationMethod>();
-        methods.Add(new PasswordAuthenticationMethod(server.User, server.Password));
-        methods.Add(keyboard);
-        return new ConnectionInfo(server.Host, server.Port, server.User, [.. methods])
+        return new ConnectionInfo(server.Host, server.Port, server.User,
+            new PasswordAuthenticationMethod(server.User, server.Password), keyboard)
         {
             Timeout = TimeSpan.FromSeconds(settings.ConnectTimeoutSeconds),
         };
