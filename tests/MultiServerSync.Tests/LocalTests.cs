@@ -16,6 +16,15 @@ public class LocalTests
     }
 
     [Fact]
+    public async Task UpdatePackageIsTakenOnlyOverHttps()
+    {
+        var release = new RemoteRelease { Version = "99.0", PackageUrl = "http://127.0.0.1:9/multiserversync.zip" };
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => UpdateService.DownloadAndStageAsync(release, new Progress<UpdateProgress>()));
+        Assert.Contains("https", error.Message);
+    }
+
+    [Fact]
     public void RestoreWritesRealIconFiles()
     {
         FolderIcons.Restore();

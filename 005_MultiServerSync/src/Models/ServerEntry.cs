@@ -21,7 +21,7 @@ public sealed class ServerEntry : ObservableObject
         {
             if (Set(ref _name, value))
             {
-                RaiseMany(nameof(Display), nameof(PaneLabel));
+                RaiseMany(nameof(Display), nameof(Caption), nameof(PaneLabel));
             }
         }
     }
@@ -33,7 +33,7 @@ public sealed class ServerEntry : ObservableObject
         {
             if (Set(ref _host, value))
             {
-                RaiseMany(nameof(Display), nameof(PaneLabel));
+                RaiseMany(nameof(Display), nameof(Caption), nameof(PaneLabel));
             }
         }
     }
@@ -45,7 +45,7 @@ public sealed class ServerEntry : ObservableObject
         {
             if (Set(ref _port, value))
             {
-                Raise(nameof(Display));
+                RaiseMany(nameof(Display), nameof(Caption));
             }
         }
     }

@@ -12,9 +12,9 @@ public partial class LogPanel : UserControl
     {
         InitializeComponent();
         LogList.ItemsSource = AppLog.Entries;
-        AppLog.Written += OnWritten;
         // AppLog is static, so its Written event would keep this panel alive and keep calling it
-        // after unload unless the handler is detached here.
+        // after unload unless the handler is detached here; it is attached again on each load.
+        Loaded += (_, _) => { AppLog.Written -= OnWritten; AppLog.Written += OnWritten; };
         Unloaded += (_, _) => AppLog.Written -= OnWritten;
     }
 

@@ -18,8 +18,10 @@ public partial class ResultsView : UserControl
         // Сортировка таблицы сохраняется.
         GridSort.Keep(ResultsGrid, "results");
 
-        // Панель следит, открыт ли вывод в отдельном окне.
-        OutputWindow.OpenChanged += ApplyDetachState;
+        // Панель следит, открыт ли вывод в отдельном окне. The event is static, so the handler
+        // lives only while the view is loaded: detached on unload, attached again on load.
+        Loaded += (_, _) => { OutputWindow.OpenChanged -= ApplyDetachState; OutputWindow.OpenChanged += ApplyDetachState; ApplyDetachState(); };
+        Unloaded += (_, _) => OutputWindow.OpenChanged -= ApplyDetachState;
         // Applied once here so a view created while the window is already open shows the hint at
         // once.
         ApplyDetachState();

@@ -101,6 +101,12 @@ public partial class RemoteBrowserWindow : FluentWindow
         node.IsLoaded = true;
 
         var children = await ListAsync(node.FullPath);
+        if (children is null)
+        {
+            // Чтение не удалось — заглушка остаётся, следующее разворачивание попробует снова.
+            node.IsLoaded = false;
+            return;
+        }
         node.Children.Clear();
         foreach (var dir in children.Where(c => c.IsDirectory))
             node.Children.Add(new RemoteNode(dir.Name, dir.FullPath));
@@ -187,7 +193,7 @@ public partial class RemoteBrowserWindow : FluentWindow
         CurrentPath = target;
         PathBox.Text = target;
 
-        var items = await ListAsync(target);
+        var items = await ListAsync(target) ?? [];
 
         Listing.ItemsSource = items.Select(x => new ListingItem
         {
@@ -200,9 +206,10 @@ public partial class RemoteBrowserWindow : FluentWindow
     }
 
     /// <summary>
-    /// Единая точка обращения к ssh из диалога — пишет сводку в строку состояния под списками и ошибку туда же
+    /// Единая точка обращения к ssh из диалога — пишет сводку в строку состояния под списками и ошибку туда же;
+    /// при ошибке возвращает null
     /// </summary>
-    private async Task<IReadOnlyList<RemoteEntry>> ListAsync(string path)
+    private async Task<IReadOnlyList<RemoteEntry>?> ListAsync(string path)
     {
         try
         {
@@ -215,7 +222,7 @@ public partial class RemoteBrowserWindow : FluentWindow
         {
             BusyText.Text = "ошибка: " + ex.Message;
             AppLog.Error($"Обзор {path}: {ex.Message}", Server.Display);
-            return [];
+            return null;
         }
     }
 }

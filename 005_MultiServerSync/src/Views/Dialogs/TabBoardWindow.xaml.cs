@@ -52,7 +52,11 @@ public partial class TabBoardWindow
         _view = view;
 
         Board.ItemsSource = _view;
-        ((INotifyCollectionChanged)_view).CollectionChanged += (_, _) => { UpdateCount(); };
+        // The source list is watched, not the view: a filtered view raises nothing for a tab it
+        // hides, yet the total changes. Detached on close, as the list outlives the board.
+        NotifyCollectionChangedEventHandler recount = (_, _) => { UpdateCount(); };
+        AppState.Current.Workspaces.CollectionChanged += recount;
+        Closed += (_, _) => AppState.Current.Workspaces.CollectionChanged -= recount;
         UpdateCount();
 
         // Esc закрывает доску, Ctrl+T добавляет вкладку, Ctrl+F ставит курсор в поиск.

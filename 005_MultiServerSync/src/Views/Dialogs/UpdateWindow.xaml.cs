@@ -168,8 +168,9 @@ public partial class UpdateWindow
             Show(new UpdateProgress(UpdateStage.Ready,
                 "Всё скачано и проверено. Закрываем программу — установку продолжит лаунчер.", 100));
 
-            // Short pause so the final message is readable before the program closes.
-            await System.Threading.Tasks.Task.Delay(900);
+            // Short pause so the final message is readable before the program closes; a cancel
+            // during it still stops the update.
+            await System.Threading.Tasks.Task.Delay(900, _cts.Token);
 
             // The token is dropped before ApplyAndRestart so Closing no longer cancels and keeps
             // the window open while the program shuts down.
