@@ -33,7 +33,7 @@ public sealed class OperationResult : ObservableObject
     public OperationStatus Status { get; set; } = OperationStatus.Pending;
     public string Message { get; set; }
     public TimeSpan Duration { get; set; }
-    public string ShortStatus => ShortLineConverter.Shorten(Message ?? StatusText);
+    public string ShortStatus => ShortLineConverter.Shorten(string.IsNullOrEmpty(Message) ? StatusText : Message);
     /// <summary>
     /// Seconds plus milliseconds, for example 75.2 s gives "75:200". Minutes are not split out.
     /// </summary>

@@ -327,7 +327,7 @@ public sealed class AppState : ObservableObject
                 DivergedFromMain = diverged,
                 ArrayFile = workspace.saveKeys(),
                 ImportFile = workspace.importKeys(),
-                Selected = false,
+                Selected = workspace == ActiveWorkspace,
             };
 
             // The saved index is the list position, which loading sorts by.

@@ -5,8 +5,8 @@ namespace MultiServerSync.Services;
 
 public static partial class ClipboardText
 {
-    // Copies text without access-key markers; returns whether
-    // it reached the clipboard.
+    // Copies the text as it is (ampersands included); returns
+    // whether it reached the clipboard.
     public static bool Copy(string text)
     {
         Window? owner = null;
@@ -16,13 +16,10 @@ public static partial class ClipboardText
 
         owner = MainWindow.Instance;
 
-        string stripped = text.Replace("&amp;", "")
-            .Replace("&", "");
-
         // The clipboard is used from the UI thread only; from any
         // other thread, wait for it in a dispatcher frame.
         if (Application.Current.Dispatcher.CheckAccess())
-            return Copy(stripped, owner);
+            return Copy(text, owner);
 
         // Runs a nested dispatcher frame until the copy finishes, so the caller gets the real
         // result.
@@ -32,7 +29,7 @@ public static partial class ClipboardText
         {
             try
             {
-                copied = Copy(stripped, MainWindow.Instance);
+                copied = Copy(text, MainWindow.Instance);
             }
             finally
             {

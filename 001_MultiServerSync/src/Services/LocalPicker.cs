@@ -33,7 +33,7 @@ public static class LocalPicker
 
         typed.GetOptions(out uint asked);
         // Adds to the dialog's default options rather than replacing them.
-        typed.SetOptions(asked | 0x00000080 | 0x00004000
+        typed.SetOptions(asked | 0x00000040 | 0x00004000
             | 0x00000200 | 0x00001000);
         typed.SetTitle("Choose");
 

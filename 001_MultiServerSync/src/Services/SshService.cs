@@ -190,7 +190,7 @@ public static partial class SshService
                 }
                 try { cmd.EndExecute(result); }
                 catch (OperationCanceledException) { }
-                catch (SshException) { }
+                catch (SshException) when (ct.IsCancellationRequested) { }
                 Task.WaitAll([readOut, readErr], TimeSpan.FromSeconds(5));
 
                 return new CommandOutcome(cmd.ExitStatus, stdout.ToString(), stderr.ToString(), false, cmd.ExitSignal);
@@ -201,6 +201,8 @@ public static partial class SshService
             }
         });
 
+        if (ct.IsCancellationRequested)
+            throw new OperationCanceledException(ct);
         if (outcome.ExitCode is { } code && code != 0)
             throw new Exception($"Script failed (exit {code}).{(outcome.StdErr.Length > 0
                 ? $" Last lines: {string.Join(' ', outcome.StdErr.Split('\n').TakeLast(4)).Trim()}" : "")}");
@@ -405,7 +407,7 @@ public static partial class SshService
 
                 foreach (var file in chunk)
                 {
-                    var local = localHashes.GetOrAdd(file.LocalPath, p => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(p))).ToLowerInvariant());
+                    var local = localHashes.GetOrAdd(file.LocalPath, p => { using var stream = File.OpenRead(p); return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant(); });
                     checked_++;
                     if (!remoteSums.TryGetValue(file.RemotePath, out var remote) || !string.Equals(remote, local, StringComparison.OrdinalIgnoreCase))
                         bad.Add(file.RemotePath);
@@ -432,7 +434,7 @@ public static partial class SshService
         public string? LocalHash(string path)
             => localHashes is null
                 ? throw new InvalidOperationException("This scan was created without a SHA-256 cache.")
-                : localHashes.GetOrAdd(path, p => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(p))).ToLowerInvariant());
+                : localHashes.GetOrAdd(path, p => { using var stream = File.OpenRead(p); return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant(); });
     }
 
     private sealed class Counters

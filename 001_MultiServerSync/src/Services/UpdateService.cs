@@ -119,7 +119,8 @@ public static class UpdateService
             var y = i < b.Length ? b[i] : 0;
             if (x != y) return x > y;
         }
-        return false;
+        // Same core: the final release is newer than an installed prerelease of it.
+        return local.Split('+')[0].Contains('-') && !remote.Split('+')[0].Contains('-');
     }
 
     /// <summary>The install directory — the folder of the running executable.</summary>

@@ -99,7 +99,7 @@ public static class OutputColoring
         }
 
         // Colors just the count after each summary word, for example "copied 12" gives red to
-        // nothing and green to "12"; "missing" counts are red, "skipped" and "cancelled" amber.
+        // nothing and green to "12"; "missing" and "cannot-find" counts are red, "skipped" and "cancelled" amber.
         void appendSummaries(string value)
         {
             int position = 0;
@@ -109,7 +109,7 @@ public static class OutputColoring
                 if (match.Index > position)
                     append(value.Substring(position, match.Index - position), def);
 
-                Brush brush = match.Groups[1].Value == "missing"
+                Brush brush = match.Groups[1].Value is "missing" or "cannot-find"
                     ? err
                     : match.Groups[1].Value is "cancelled" or "skipped"
                         ? warn

@@ -45,9 +45,8 @@ public partial class ResultsView : UserControl
                 text.AppendLine(one.Message);
         }
 
-        // Access-key markers are stripped before copying.
-        ClipboardText.Copy(text.ToString()
-            .Replace("&amp;", string.Empty).Replace("&", string.Empty));
+        // Copied as it is: names and messages keep their ampersands.
+        ClipboardText.Copy(text.ToString());
     }
 
     private void SelectAllResultsClick(object sender, RoutedEventArgs e)

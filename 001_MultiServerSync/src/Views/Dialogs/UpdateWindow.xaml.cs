@@ -45,6 +45,8 @@ public partial class UpdateWindow : FluentWindow
             if (!info.Found)
             {
                 stPublish.Visibility = Visibility.Collapsed;
+                version.Text = string.Concat("Current: ", current);
+                ct.Text = "No update is published on the server.";
             }
             else
             {
