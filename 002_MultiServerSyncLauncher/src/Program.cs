@@ -35,9 +35,9 @@ internal static class Program
 
         // Kiosk mode: a quiet install with no payload in the EXE is the Intune/MEM/SSM path —
         // it fetches the MSI online (pinned SHA-256). A quiet install without a server is refused.
-        bool kiosk = quiet && Payload.Get() is null;
-        // A quiet run with no embedded payload must download from the servers given; without any
-        // servers it prints a message and returns 1.
+        bool kiosk = quiet && !uninstall && Payload.Get() is null;
+        // A quiet install with no embedded payload must download from the servers given; without any
+        // servers it prints a message and returns 1. A quiet uninstall goes on to the uninstall below.
         if (kiosk)
         {
             var probeServers = ServerRegistry.Normalize(
