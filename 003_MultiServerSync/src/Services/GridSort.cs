@@ -14,6 +14,8 @@ public static class GridSort
         // A null key just restores the old source and stops there.
         if (key == null) return;
 
+        // Read before the switch: afterwards the deco holds the new source's controller.
+        var oldController = deco?.GridSortController;
         grid.ItemsSource = ((TaskStore)App.Tasks).GetTaskCollection(key);
         // The first binding, with no old key, has no sort order to carry over.
         if (oldKey == null) return;
@@ -23,7 +25,7 @@ public static class GridSort
         {
             // With no old sort controller the new grid starts unsorted; otherwise the old sort
             // descriptions are copied in the same order.
-            if (deco.GridSortController is not DataGridSortController oc)
+            if (oldController is not DataGridSortController oc)
                 c.ClearSorting();
             else
             {

@@ -31,7 +31,8 @@ public static class SingleInstance
     // running window rather than opening some selection UI.
     private const string NewTabMessage = "MultiServerSync.tab.new";
 
-    private const string PipeName = "MultiServerSync.SingleInstance";
+    // Per login session, like the lock: another user's running window is not ours to signal.
+    private static readonly string PipeName = "MultiServerSync.SingleInstance." + System.Diagnostics.Process.GetCurrentProcess().SessionId;
 
     /// <summary>True when the app is the first instance (lock acquired). False
     /// signals the caller to bow out so the running instance can take it from here.</summary>
@@ -112,7 +113,7 @@ public static class SingleInstance
     }
 
     private static Mutex? LockMutex;
-    private const string LockName = "Global\\MultiServerSync.SingleInstance.v1";
+    private const string LockName = "Local\\MultiServerSync.SingleInstance.v1";
     private static NamedPipeClientStream NewClientPipe() =>
         new(".", PipeName, PipeDirection.Out);
 

@@ -65,8 +65,9 @@ public static class UpdateService
         return r is not null && l is not null && r > l;
     }
 
-    /// <summary>Downloads the release package over any existing stage, unpacks it, validates every file
-    /// path and writes the helper script. A successful download may replace an older staged package.</summary>
+    /// <summary>Downloads the release package, unpacks it, validates every file path and writes the helper
+    /// script. Only a successful download and unpack replaces an older staged package; a failure before
+    /// that keeps it.</summary>
     public static async Task<string> DownloadAndStageAsync(RemoteRelease release, IProgress<UpdateProgress>? progress,
         CancellationToken token = default)
     {
@@ -77,9 +78,9 @@ public static class UpdateService
         AppEnv.DeleteQuietly(zipPath);
         AppEnv.DeleteFolderQuietly(unpackedDir, out _);
 
+        var replacing = false;
         try
         {
-            DropStaged();
             progress?.Report(new UpdateProgress("Update wird heruntergeladen …", Busy: true));
 
             await DownloadAsync(PackageUrl, zipPath, progress, token);
@@ -107,6 +108,7 @@ public static class UpdateService
                 token.ThrowIfCancellationRequested();
 
                 progress?.Report(new UpdateProgress("Update wird vorbereitet …", Busy: true));
+                replacing = true;
                 if (Directory.Exists(StagePaths.Root)) Directory.Delete(StagePaths.Root, recursive: true);
                 Directory.CreateDirectory(StagePaths.PayloadRoot);
 
@@ -146,12 +148,12 @@ public static class UpdateService
         }
         catch (OperationCanceledException)
         {
-            DropStaged();
+            if (replacing) DropStaged(); else ClearTemp();
             throw;
         }
         catch
         {
-            DropStaged();
+            if (replacing) DropStaged(); else ClearTemp();
             throw;
         }
     }
@@ -289,7 +291,7 @@ public static class UpdateService
             # instead of writing through it.
             $old = Join-Path $targetRoot $file.Relative
             if ((Test-Path $old) -and ((Get-Item -LiteralPath $old).Attributes -band [System.IO.FileAttributes]::ReparsePoint)) {
-                [System.IO.Directory]::Delete($old)
+                (Get-Item -LiteralPath $old).Delete()
             }
             Copy-Item -Force $file.Source $old
         }

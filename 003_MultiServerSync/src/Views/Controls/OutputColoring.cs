@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -31,16 +32,30 @@ public static class OutputColoring
             // changes.
             ApplicationThemeManager.Changed -= tb.TryOnThemeChange;
             ApplicationThemeManager.Changed += tb.TryOnThemeChange;
-            // Drops the theme handler when the Dispatcher property changes, so the static event
-            // stops holding this TextBlock.
-            TypeDescriptor.GetProperties(d)[nameof(DependencyObject.Dispatcher)]?
-                .AddValueChanged(tb, (_, _) => ApplicationThemeManager.Changed -= tb.TryOnThemeChange);
+            // Drops the theme handler when the block is unloaded, so the static event stops holding
+            // this TextBlock, and takes it up again (re-rendered) when the block is loaded again.
+            tb.Unloaded -= OnUnloaded;
+            tb.Unloaded += OnUnloaded;
+            tb.Loaded -= OnLoaded;
+            tb.Loaded += OnLoaded;
         }
         else
         {
             // A null or non-string value stops theme re-colouring for this block.
             ApplicationThemeManager.Changed -= tb.TryOnThemeChange;
         }
+    }
+
+    private static void OnUnloaded(object sender, RoutedEventArgs e)
+        => ApplicationThemeManager.Changed -= ((TextBlock)sender).TryOnThemeChange;
+
+    private static void OnLoaded(object sender, RoutedEventArgs e)
+    {
+        var tb = (TextBlock)sender;
+        if (tb.GetValue(TextProperty) is not string) return;
+        ApplicationThemeManager.Changed -= tb.TryOnThemeChange;
+        ApplicationThemeManager.Changed += tb.TryOnThemeChange;
+        tb.TryOnThemeChange(default, default);
     }
 
     private static void TryOnThemeChange(this TextBlock tb, ApplicationTheme _, Color __)
@@ -66,9 +81,9 @@ public static class OutputColoring
         {
             var span = new Span();
             // Case-insensitive, so "error" and "ok" are matched too; only the first occurrence of
-            // each is found.
+            // each is found, OK only as a word of its own.
             var i = line.IndexOf("ERROR", StringComparison.OrdinalIgnoreCase);
-            var j = line.IndexOf("OK", StringComparison.OrdinalIgnoreCase);
+            var j = Regex.Match(line, @"\bOK\b", RegexOptions.IgnoreCase) is { Success: true } word ? word.Index : -1;
             // Whichever keyword comes first wins; in "ok then ERROR", OK is coloured and ERROR is
             // not.
             var error = i >= 0 && (j < 0 || i < j);
@@ -89,7 +104,7 @@ public static class OutputColoring
             else
             {
                 span.Inlines.Add(new Run(line[..j]));
-                // Length 2 equals "OK"; it also matches inside words such as "token".
+                // Length 2 equals "OK"; words such as "token" are not matched.
                 span.Inlines.Add(new Run(line.Substring(j, 2)) { Foreground = green, FontWeight = FontWeights.Bold });
                 span.Inlines.Add(new Run(line[(j + 2)..]));
             }
