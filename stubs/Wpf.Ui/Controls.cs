@@ -1,4 +1,4 @@
-// Stand-in for WPF-UI: the controls that 004_/005_ use, each a plain WPF control with the members they set.
+// Stand-in for WPF-UI: the controls that the tool and the launcher use, each a plain WPF control with the members they set.
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
