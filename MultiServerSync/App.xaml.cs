@@ -50,7 +50,7 @@ public partial class App : Application
         // The listener callback may run off the UI thread, so opening the tab is posted to the
         // window's dispatcher. It starts only after the window exists so the callback always has a
         // target.
-        SingleInstance.StartListener(() => window.Dispatcher.BeginInvoke(new System.Action(window.OpenWorkspaceFromNewInstance)));
+        SingleInstance.StartListener(() => window.Dispatcher.BeginInvoke(new Action(window.OpenWorkspaceFromNewInstance)));
         // Not awaited: the update check runs in the background and startup does not wait for it.
         UpdateService.CheckOnStartupAsync();
     }

@@ -50,7 +50,7 @@ public static class AppVersion
     public static string BuiltAt { get; }
 
     /// Заголовок окна: название и версия.
-    public static string Caption => "MultiServerSync " + Version;
+    public static string Caption => ProductName + " " + Version;
 
     public static string Details => string.IsNullOrWhiteSpace(BuiltAt) ? Version : Version + " · собрано " + BuiltAt;
 }

@@ -8,7 +8,7 @@ public static partial class FolderIcons
     /// Writes a 32×32 .ico in the given colour: a folder shape for the shortcut folders, else a
     /// round or square badge. One 32-bit frame, transparent around the shape.
     /// </summary>
-    private static void writeIcon(string path, byte r, byte g, byte b, bool folder, bool round)
+    private static void WriteIcon(string path, byte r, byte g, byte b, bool folder, bool round)
     {
         const int pixelBytes = IconSize * IconSize * 4;
         const int maskBytes = IconSize * IconSize / 8;

@@ -56,7 +56,7 @@ public static partial class LocalPicker
             // the regular OK button.
             return events.Picked.Count > 0 ? events.Picked : Paths(Results(dialog));
         }
-        catch (Exception exception) { AppLog.Error("Не удалось открыть окно выбора файлов: " + exception.Message, null); return Array.Empty<string>(); }
+        catch (Exception exception) { AppLog.Error("Не удалось открыть окно выбора файлов: " + exception.Message); return Array.Empty<string>(); }
         finally
         {
             if (dialog is not null)

@@ -1,8 +1,3 @@
-using System;
-using Renci.SshNet;
-using Renci.SshNet.Common;
-using MultiServerSync.Models;
-
 namespace MultiServerSync.Services;
 
 /// <summary>

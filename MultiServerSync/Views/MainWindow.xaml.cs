@@ -145,7 +145,7 @@ public partial class MainWindow : FluentWindow
     {
         // Deferred to Loaded priority so a just-added tab has a container and a measured width
         // before its position is read.
-        Dispatcher.BeginInvoke(new System.Action(() =>
+        Dispatcher.BeginInvoke(new Action(() =>
         {
             if (TabStrip.ItemContainerGenerator.ContainerFromItem(workspace) is not FrameworkElement container
                 || !TabScroller.IsAncestorOf(container))

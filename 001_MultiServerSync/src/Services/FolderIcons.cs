@@ -18,8 +18,8 @@ public static partial class FolderIcons
 
         // Each icon is written with its own color values; the two shortcut folders share the same
         // ones.
-        writeIcon(Path.Combine(folder, AppIconName), 192, 88, 22, false, true);
-        writeIcon(Path.Combine(folder, DataIconName), 66, 182, 166, true, false);
-        writeIcon(Path.Combine(folder, UserDataIconName), 66, 182, 166, true, false);
+        WriteIcon(Path.Combine(folder, AppIconName), 192, 88, 22, false, true);
+        WriteIcon(Path.Combine(folder, DataIconName), 66, 182, 166, true, false);
+        WriteIcon(Path.Combine(folder, UserDataIconName), 66, 182, 166, true, false);
     }
 }

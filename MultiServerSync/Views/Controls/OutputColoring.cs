@@ -37,20 +37,20 @@ public static class OutputColoring
         // is cleared.
         var text = e.NewValue as string ?? string.Empty;
         var shown = (string)box.GetValue(ShownProperty);
-        var leads = box.Document.Blocks.FirstBlock as Paragraph;
+        var paragraph = box.Document.Blocks.FirstBlock as Paragraph;
         // Appends only when the new text extends the shown text and the shown text ended with
         // '\n'. A trailing partial line was already drawn with its own LineBreak, so any other
         // change rebuilds the document. Example: shown "a\nb" followed by "a\nbc\n" is rebuilt.
-        var resume = leads is not null && shown.Length > 0
+        var resume = paragraph is not null && shown.Length > 0
                   && text.Length >= shown.Length
                   && shown.EndsWith('\n')
                   && text.StartsWith(shown, StringComparison.Ordinal);
         if (!resume)
         {
-            leads = new Paragraph { Margin = new Thickness(0) };
+            paragraph = new Paragraph { Margin = new Thickness(0) };
             // The new document takes the box's font explicitly, so rebuilt output keeps the face
             // set on the box.
-            box.Document = new FlowDocument(leads)
+            box.Document = new FlowDocument(paragraph)
             {
                 PagePadding = new Thickness(0),
                 FontFamily  = box.FontFamily,
@@ -60,7 +60,7 @@ public static class OutputColoring
         }
         // Only the part past the shown text is added; after a rebuild, shown is empty and all of
         // it is added.
-        AddLines(leads, text[shown.Length..]);
+        AddLines(paragraph, text[shown.Length..]);
         box.SetValue(ShownProperty, text);
 
         // Окно прокручивается к концу, как консоль; при выделении прокрутка не трогается.

@@ -23,12 +23,12 @@ public partial class RemoteBrowserWindow : FluentWindow
     /// <summary>
     /// Текущий открытый путь на сервере
     /// </summary>
-    public static readonly System.Windows.DependencyProperty CurrentPathProperty =
-        System.Windows.DependencyProperty.Register(
+    public static readonly DependencyProperty CurrentPathProperty =
+        DependencyProperty.Register(
             nameof(CurrentPath),
             typeof(string),
             typeof(RemoteBrowserWindow),
-            new System.Windows.PropertyMetadata("/"));
+            new PropertyMetadata("/"));
     private readonly string _initialPath;
     private bool _ready;
 
@@ -93,7 +93,7 @@ public partial class RemoteBrowserWindow : FluentWindow
     /// <summary>
     /// При разворачивании ноды загружает её подкаталоги — однократно, с текущего сервера
     /// </summary>
-    private async void OnNodeExpanded(object sender, System.Windows.RoutedEventArgs e)
+    private async void OnNodeExpanded(object sender, RoutedEventArgs e)
     {
         if (sender is not System.Windows.Controls.TreeViewItem { DataContext: RemoteNode node } || node.IsLoaded)
             return;

@@ -4,7 +4,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using MultiServerSync.Models;
-using Color = System.Windows.Media.Color;
 
 namespace MultiServerSync.Views.Dialogs;
 

@@ -46,10 +46,9 @@ public partial class TabBoardWindow
 
         // The view wraps the program's own workspace list, so added, removed or renamed tabs reach
         // the board without copying.
-        var view = new ListCollectionView(AppState.Current.Workspaces);
+        _view = new ListCollectionView(AppState.Current.Workspaces);
         // The filter reads _filter at call time, so changing the text needs an explicit Refresh.
-        view.Filter = o => o is Workspace workspace && Match(workspace);
-        _view = view;
+        _view.Filter = o => o is Workspace workspace && Match(workspace);
 
         Board.ItemsSource = _view;
         // The source list is watched, not the view: a filtered view raises nothing for a tab it

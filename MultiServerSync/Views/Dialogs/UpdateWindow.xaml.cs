@@ -11,7 +11,7 @@ using Wpf.Ui.Controls;
 namespace MultiServerSync.Views.Dialogs;
 
 /// <summary>Состояние одного из восьми шагов обновления.</summary>
-public sealed class UpdateStep : MultiServerSync.Core.ObservableObject
+public sealed class UpdateStep : ObservableObject
 {
     StepState _state;
 
@@ -40,7 +40,7 @@ public sealed class UpdateStep : MultiServerSync.Core.ObservableObject
     };
 
     /// <summary>Цвет значка из тёмной или светлой темы.</summary>
-    public Brush GlyphBrush => System.Windows.Application.Current.TryFindResource(State switch
+    public Brush GlyphBrush => Application.Current.TryFindResource(State switch
     {
         StepState.Done    => "SystemFillColorSuccessBrush",
         StepState.Failed  => "SystemFillColorCriticalBrush",
@@ -52,9 +52,9 @@ public sealed class UpdateStep : MultiServerSync.Core.ObservableObject
     /// Текущий шаг пишем толще остальных: когда всё выстроено в одну линию, именно по этому
     /// начертанию и видно, что происходит сейчас.
     /// </summary>
-    public System.Windows.FontWeight Weight => State == StepState.Running
-        ? System.Windows.FontWeights.SemiBold
-        : System.Windows.FontWeights.Normal;
+    public FontWeight Weight => State == StepState.Running
+        ? FontWeights.SemiBold
+        : FontWeights.Normal;
 
     /// <summary>Будущие шаги приглушены: список должен показывать, где мы сейчас.</summary>
     public double Opacity => State == StepState.Waiting ? 0.6 : 1;
@@ -127,7 +127,7 @@ public partial class UpdateWindow
         }
     }
 
-    async System.Threading.Tasks.Task CheckAsync()
+    async Task CheckAsync()
     {
         SetBusy(true);
         try
@@ -170,7 +170,7 @@ public partial class UpdateWindow
 
             // Short pause so the final message is readable before the program closes; a cancel
             // during it still stops the update.
-            await System.Threading.Tasks.Task.Delay(900, _cts.Token);
+            await Task.Delay(900, _cts.Token);
 
             // The token is dropped before ApplyAndRestart so Closing no longer cancels and keeps
             // the window open while the program shuts down.

@@ -196,7 +196,7 @@ public partial class CommandPage : Page
         var book = AppState.Current.Settings.CommandBook;
         // Names match case-insensitively. An existing name gets its command replaced instead of a
         // duplicate being added.
-        var existing = Enumerable.FirstOrDefault(book, s =>
+        var existing = book.FirstOrDefault(s =>
             string.Equals(s.Comment, name, StringComparison.OrdinalIgnoreCase));
         if (existing is null)
         {
@@ -239,7 +239,7 @@ public partial class CommandPage : Page
 
         var book = AppState.Current.Settings.CommandBook;
         // The entry being edited is excluded, so it may keep its own name or change only its case.
-        var nameTaken = Enumerable.FirstOrDefault(book, s =>
+        var nameTaken = book.FirstOrDefault(s =>
             !ReferenceEquals(s, snippet)
             && string.Equals(s.Comment, dialog.SnippetName, StringComparison.OrdinalIgnoreCase));
         // If the name is taken, nothing is changed and nothing is saved.

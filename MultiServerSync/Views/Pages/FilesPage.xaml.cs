@@ -26,14 +26,13 @@ public partial class FilesPage : Page
         {
             if (!IsVisible) return;
             AppState.Current.Section = AppSection.Files;
-            var w = Workspace;
-            if (w != null) await w.RefreshItemsInfoAsync();
+            if (Workspace is { } workspace) await workspace.RefreshItemsInfoAsync();
         };
 
         // сведения о файлах перечитываем, когда окно снова активно
         Loaded += (_, _) =>
         {
-            var window = System.Windows.Window.GetWindow(this);
+            var window = Window.GetWindow(this);
             // Loaded can fire again after the page is re-shown; the flag keeps Activated from
             // being subscribed more than once.
             if (_activationHooked || window == null) return;
@@ -50,7 +49,7 @@ public partial class FilesPage : Page
 
     private void OnAdd(object sender, RoutedEventArgs e)
     {
-        var window = System.Windows.Window.GetWindow(this);
+        var window = Window.GetWindow(this);
         var hwnd = window != null ? new WindowInteropHelper(window).Handle : IntPtr.Zero;
         var paths = LocalPicker.Pick(hwnd);
         if (paths.Count > 0) Workspace?.AddPaths(paths);
@@ -119,7 +118,7 @@ public partial class FilesPage : Page
 
         var dialog = new Views.Dialogs.RemoteBrowserWindow(server, SshService.NormalizeRemote(workspace.RemotePath))
         {
-            Owner = System.Windows.Window.GetWindow(this),
+            Owner = Window.GetWindow(this),
         };
         if (dialog.ShowDialog() == true && dialog.SelectedPath is { } path)
         {

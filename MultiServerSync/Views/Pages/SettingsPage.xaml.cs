@@ -83,7 +83,6 @@ public partial class SettingsPage : Page
 
     private void OnUpdateClick(object sender, System.Windows.RoutedEventArgs e)
     {
-        var window = System.Windows.Window.GetWindow(this);
-        UpdateWindow.Open(window);
+        UpdateWindow.Open(System.Windows.Window.GetWindow(this));
     }
 }

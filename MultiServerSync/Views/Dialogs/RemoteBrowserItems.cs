@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using MultiServerSync.Core;
 using MultiServerSync.Models;
 using Wpf.Ui.Controls;
@@ -15,7 +16,7 @@ public sealed class RemoteNode : ObservableObject
     {
         Name = name;
         FullPath = fullPath;
-        Children = new System.Collections.ObjectModel.ObservableCollection<RemoteNode>
+        Children = new ObservableCollection<RemoteNode>
         {
             new RemoteNode("…", string.Empty, isPlaceholder: true),
         };
@@ -27,7 +28,7 @@ public sealed class RemoteNode : ObservableObject
 
     public bool IsLoaded { get; set; }
 
-    public System.Collections.ObjectModel.ObservableCollection<RemoteNode> Children { get; }
+    public ObservableCollection<RemoteNode> Children { get; }
 
     /// <summary>
     /// Leaves Children empty, because giving the placeholder its own placeholder through the public
@@ -38,7 +39,7 @@ public sealed class RemoteNode : ObservableObject
         Name = name;
         FullPath = fullPath;
         IsPlaceholder = isPlaceholder;
-        Children = new System.Collections.ObjectModel.ObservableCollection<RemoteNode>();
+        Children = new ObservableCollection<RemoteNode>();
     }
 }
 
@@ -49,9 +50,9 @@ public sealed class ListingItem
     public required string FullPath { get; init; }
     public required bool IsDirectory { get; init; }
     public required long Length { get; init; }
-    public required System.DateTime Modified { get; init; }
+    public required DateTime Modified { get; init; }
 
-    public Wpf.Ui.Controls.SymbolRegular Symbol => IsDirectory
+    public SymbolRegular Symbol => IsDirectory
         ? SymbolRegular.Folder24
         : SymbolRegular.Document24;
 
