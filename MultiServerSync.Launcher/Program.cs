@@ -45,7 +45,7 @@ internal static class Program
         // --apply-update (так лаунчер перезапускается после обновления) отделяется.
         var (appliedPid, programArgs) = SplitArgs(args);
 
-        // Свежескачанное обновление		 — сначала ставим его, потом запускаем программу.
+        // Свежескачанное обновление — сначала ставим его, потом запускаем программу.
         string staged = Path.Combine(root, "Update", "staged");
         // Set only when the launcher renamed itself and the new copy was put in place; holds the
         // path of the old copy, which is deleted after this process exits.
@@ -65,7 +65,7 @@ internal static class Program
 
             // Окно установки показывает этапы и прогресс; само обновление
             // работает в его фоновом потоке (Run) и только перерисовывает шаги.
-            var install = new InstallWindow(form => ApplyUpdate(form, root, staged, appliedPid, out oldLauncher));
+            var install = new InstallWindow(window => ApplyUpdate(window, root, staged, appliedPid, out oldLauncher));
             // Blocks until the install window closes; the program is started afterwards whether
             // the update succeeded or failed.
             app.Run(install);
@@ -128,11 +128,11 @@ internal static class Program
     }
 
     /// <summary>
-    /// Ставит staged-обновление. Каждый шаг виден в окне (<paramref name="form"/>).
+    /// Ставит staged-обновление. Каждый шаг виден в окне (<paramref name="window"/>).
     /// При ошибке программа запустится в прежней версии: rollback переносом папок
     /// только в начале, а при ошибке самозамены стоит программа уже новая.
     /// </summary>
-    private static bool ApplyUpdate(InstallWindow form, string root, string staged,
+    private static bool ApplyUpdate(InstallWindow window, string root, string staged,
                                     int pid, out string? oldLauncher)
     {
         oldLauncher = null;
@@ -142,20 +142,20 @@ internal static class Program
         string self = Path.Combine(root, LauncherName);
         string newSelf = Path.Combine(staged, LauncherName);
 
-        form.Step(3);  // скачано, распаковано, проверено
-        form.Progress("Ждём, пока программа закроется…");
+        window.Step(3);  // скачано, распаковано, проверено
+        window.Progress("Ждём, пока программа закроется…");
 
         // 1. Ждём, пока программа выйдет: иначе часть прежних файлов мы не сможем удалить.
         if (pid > 0) WaitForExit(pid);
         if (!WaitUntilFree(Path.Combine(dataDir, AppExeName), TimeSpan.FromSeconds(30)))
-            return Fail(form, "программа не закрылась за 30 секунд — папка Data занята");
+            return Fail(window, "программа не закрылась за 30 секунд — папка Data занята");
 
         // 2. Проверяем готовую подпапку, только после этого трогаем текущую.
         if (!File.Exists(Path.Combine(newDir, AppExeName)))
-            return Fail(form, "в подготовленной папке Data нет " + AppExeName);
+            return Fail(window, "в подготовленной папке Data нет " + AppExeName);
 
         // 3. Освобождаем путь Data: переносим текущую папку рядом, потом вернём в случае неудачи.
-        form.Step(4, "Убираем старую папку Data…");
+        window.Step(4, "Убираем старую папку Data…");
         // A Data.old left from an earlier run would block the move below.
         DeleteDirectory(backup);
         if (Directory.Exists(dataDir))
@@ -169,7 +169,7 @@ internal static class Program
             }
             catch (Exception ex)
             {
-                return Fail(form, "не удалось убрать прежнюю папку Data: " + ex.Message);
+                return Fail(window, "не удалось убрать прежнюю папку Data: " + ex.Message);
             }
         }
 
@@ -177,7 +177,7 @@ internal static class Program
         bool selfReplace = File.Exists(newSelf) && !SameFile(newSelf, self);
         if (selfReplace)
         {
-            form.Progress("Убираем старый " + LauncherName + "…");
+            window.Progress("Убираем старый " + LauncherName + "…");
             try
             {
                 string stale = self + ".old";
@@ -197,7 +197,7 @@ internal static class Program
         }
 
         // 5. Переносим новую Data (раз в пределах одного устройства перенос выполняется как переименование, то файлы не копируются).
-        form.Step(5, "Ставим новую папку Data…");
+        window.Step(5, "Ставим новую папку Data…");
         try
         {
             Directory.Move(newDir, dataDir);
@@ -208,13 +208,13 @@ internal static class Program
             // later steps fail.
             Rollback(dataDir, backup, self, oldLauncher);
             oldLauncher = null;
-            return Fail(form, "не удалось поставить новую папку Data: " + ex.Message);
+            return Fail(window, "не удалось поставить новую папку Data: " + ex.Message);
         }
 
         // 6. Заменяем лаунчер и сносим Data.old.
         if (selfReplace)
         {
-            form.Progress("Ставим новый " + LauncherName + "…");
+            window.Progress("Ставим новый " + LauncherName + "…");
             try { File.Copy(newSelf, self, overwrite: true); }
             catch
             {
@@ -232,26 +232,26 @@ internal static class Program
             }
         }
 
-        form.Step(6, "Удаляем старые файлы…");
+        window.Step(6, "Удаляем старые файлы…");
         // Runs only after the new Data is in place; a failed delete is ignored and CleanLeftovers
         // retries on the next start.
-        DeleteWithProgress(backup, form);
+        DeleteWithProgress(backup, window);
 
-        form.Progress("Удаляем временную папку Update…");
+        window.Progress("Удаляем временную папку Update…");
         // Removing Update also removes update.json, so the next start doesn't apply the same
         // update again.
         DeleteDirectory(Path.Combine(root, "Update"));
 
-        form.Step(7, "Запускаем " + Product + "…");
+        window.Step(7, "Запускаем " + Product + "…");
         // Keeps the last step visible for a moment before the window closes.
         Thread.Sleep(600);
         return true;
     }
 
     /// <summary>Показывает причину в окне (оно закрывается кнопкой «Запустить») и возвращает false.</summary>
-    private static bool Fail(InstallWindow form, string reason)
+    private static bool Fail(InstallWindow window, string reason)
     {
-        form.Fail("Обновление не установилось: " + reason +
+        window.Fail("Обновление не установилось: " + reason +
                   ".\n\nПрограмма запустится в прежней версии, скачанное обновление " +
                   "осталось в папке Update и установится при следующем запуске.");
         return false;
@@ -285,7 +285,7 @@ internal static class Program
     /// Удаление крупной папки с отображением прогресса: каждый файл — шаг в окне.
     /// (<see cref="DeleteDirectory"/> всё равно сносит папку целиком.)
     /// </summary>
-    private static void DeleteWithProgress(string path, InstallWindow form)
+    private static void DeleteWithProgress(string path, InstallWindow window)
     {
         if (!Directory.Exists(path)) return;
         try
@@ -300,7 +300,7 @@ internal static class Program
                 // The window is refreshed every 10 files and on the last one: with 25 files at n =
                 // 0, 10, 20 and 24, showing 1, 11, 21 and 25 of 25.
                 if (n % 10 == 0 || n == files.Length - 1)
-                    form.Progress($"Удаляем старые файлы: {n + 1} из {files.Length}", (n + 1) * 100.0 / files.Length);
+                    window.Progress($"Удаляем старые файлы: {n + 1} из {files.Length}", (n + 1) * 100.0 / files.Length);
             }
         }
         catch
@@ -387,7 +387,7 @@ internal static class Program
         var rest = new List<string>();
         for (int i = 0; i < args.Length; i++)
         {
-            if (String.Equals(args[i], "--apply-update", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(args[i], "--apply-update", StringComparison.OrdinalIgnoreCase))
             {
                 // When no number follows the flag, the flag is dropped, the next argument stays
                 // with the program arguments, and the pid stays 0.
