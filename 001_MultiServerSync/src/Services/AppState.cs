@@ -85,8 +85,8 @@ public sealed class AppState : ObservableObject
         Files.CleanupOldOutputLogs();
         // The older log file is read first, so its entries end up below the newer ones in the
         // newest-first list.
-        readLog(Files.AppLog + ".old");
-        readLog(Files.AppLog);
+        ReadLog(Files.AppLog + ".old");
+        ReadLog(Files.AppLog);
 
         Servers.Clear();
         if (File.Exists(Files.Servers))
@@ -115,7 +115,7 @@ public sealed class AppState : ObservableObject
         // The log's "Keep every log to a file" setting is this flag.
         KeepOutputLog = Settings.KeepFullLog;
 
-        loadWorkspaces();
+        LoadWorkspaces();
     }
 
     public Workspace AddWorkspace(string? title = null)
@@ -189,7 +189,7 @@ public sealed class AppState : ObservableObject
 
         // Files are deleted before the list changes, while the keys still point at this
         // workspace's files.
-        clearFiles(workspace.saveKeys());
+        ClearFiles(workspace.saveKeys());
         Workspaces.Remove(workspace);
         SaveWorkspaces();
         // Falls back to main so there is always an active workspace.
@@ -203,7 +203,7 @@ public sealed class AppState : ObservableObject
     {
         // Cleared before writing, so a mark set during the write is kept for the next SaveIfDirty.
         dirty = false;
-        saveWorkspaces();
+        WriteWorkspaces();
     }
 
     // UI edits (field text, hosts, toggles) save through here:
@@ -228,7 +228,7 @@ public sealed class AppState : ObservableObject
 
         // The backup runs in the background from a snapshot of the list taken here, so later edits
         // do not reach it.
-        saveServerBackupAsync(folder, groups);
+        SaveServerBackup(folder, groups);
         using (WriteFences.LockOurWriteAccess())
         {
             File.WriteAllText(servers,
@@ -236,7 +236,7 @@ public sealed class AppState : ObservableObject
         }
     }
 
-    private static void saveServerBackupAsync(string folder, ServerEntry[] groups)
+    private static void SaveServerBackup(string folder, ServerEntry[] groups)
     {
         _ = Task.Run(() =>
         {
@@ -266,7 +266,7 @@ public sealed class AppState : ObservableObject
         string settings = Files.Settings;
         // Moves the old settings.json into the backup folder in the background, while the new
         // settings go to the private file.
-        saveSettingsBackupAsync(folder, settings);
+        SaveSettingsBackup(folder, settings);
 
         using (WriteFences.LockOurWriteAccess())
         {
@@ -282,7 +282,7 @@ public sealed class AppState : ObservableObject
         SaveSettings();
     }
 
-    private static void saveSettingsBackupAsync(string folder, string settings)
+    private static void SaveSettingsBackup(string folder, string settings)
     {
         _ = Task.Run(() =>
         {
@@ -305,7 +305,7 @@ public sealed class AppState : ObservableObject
         });
     }
 
-    private void saveWorkspaces()
+    private void WriteWorkspaces()
     {
         LabelFile.saveAsync(Workspaces);
 
@@ -359,10 +359,10 @@ public sealed class AppState : ObservableObject
         // No per-workspace array/import file writes here, on purpose:
         // every workspace already writes its own files from its own
         // code. Writing them here too could put back files that a
-        // removal's clearFiles() had already deleted.
+        // removal's ClearFiles() had already deleted.
     }
 
-    private void loadWorkspaces()
+    private void LoadWorkspaces()
     {
         string current = Files.Workspaces;
 
@@ -434,7 +434,7 @@ public sealed class AppState : ObservableObject
     }
 
     // Deletes every file that belongs to a removed workspace.
-    private void clearFiles(ToolSnapshot target)
+    private void ClearFiles(ToolSnapshot target)
     {
         // Deletes every possible column file up to the maximum, since how many exist is not known
         // here.
@@ -477,7 +477,7 @@ public sealed class AppState : ObservableObject
             File.Delete(path);
     }
 
-    private static void readLog(string path)
+    private static void ReadLog(string path)
     {
         if (!File.Exists(path))
             return;

@@ -9,17 +9,14 @@ public static partial class ClipboardText
     // whether it reached the clipboard.
     public static bool Copy(string text)
     {
-        Window? owner = null;
         // Nothing is copied once the application is shutting down.
         if (Application.Current.Dispatcher.HasShutdownStarted)
             return false;
 
-        owner = MainWindow.Instance;
-
         // The clipboard is used from the UI thread only; from any
         // other thread, wait for it in a dispatcher frame.
         if (Application.Current.Dispatcher.CheckAccess())
-            return Copy(text, owner);
+            return Copy(text, MainWindow.Instance);
 
         // Runs a nested dispatcher frame until the copy finishes, so the caller gets the real
         // result.

@@ -390,7 +390,7 @@ public static partial class SshService
             using var client = new SshClient(BuildConnectionInfo(server, settings));
             client.Connect();
 
-            var checked_ = 0;
+            var verified = 0;
             var bad = new List<string>();
             foreach (var chunk in files.Chunk(Constants.ChecksumBatchSize))
             {
@@ -408,19 +408,19 @@ public static partial class SshService
                 foreach (var file in chunk)
                 {
                     var local = localHashes.GetOrAdd(file.LocalPath, p => { using var stream = File.OpenRead(p); return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant(); });
-                    checked_++;
+                    verified++;
                     if (!remoteSums.TryGetValue(file.RemotePath, out var remote) || !string.Equals(remote, local, StringComparison.OrdinalIgnoreCase))
                         bad.Add(file.RemotePath);
                 }
-                report($"Verified {checked_} of {files.Count} file(s)…");
+                report($"Verified {verified} of {files.Count} file(s)…");
             }
 
-            AppLog.Write($"verify: {checked_}/{files.Count} files checked");
+            AppLog.Write($"verify: {verified}/{files.Count} files checked");
             if (bad.Count > 0)
                 throw new Exception($"Checksum verification failed for {bad.Count} of {files.Count} file(s):{Environment.NewLine}"
                     + $"{string.Join(Environment.NewLine, bad.Take(10))}{Environment.NewLine}"
                     + "Re-run the upload to retry just these files.");
-            return checked_;
+            return verified;
         });
 
     public static string ShellQuote(string value) => "'" + value.Replace("'", "'\\''") + "'";

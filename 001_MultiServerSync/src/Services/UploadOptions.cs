@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace MultiServerSync.Services;
 
 // How an upload decides whether a file really needs sending

@@ -31,7 +31,7 @@ public static class OutputColoring
             "Text",
             typeof(string),
             typeof(OutputColoring),
-            new PropertyMetadata(string.Empty, onTextChanged));
+            new PropertyMetadata(string.Empty, OnTextChanged));
 
     public static string GetText(DependencyObject d) => (string)d.GetValue(TextProperty);
     public static void SetText(DependencyObject d, string value) => d.SetValue(TextProperty, value);
@@ -40,7 +40,7 @@ public static class OutputColoring
     /// Rebuilds every run on each change; anything that is not a TextBlock, or a null value, is
     /// ignored.
     /// </summary>
-    private static void onTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    private static void OnTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
         if (d is not TextBlock block || e.NewValue is not string text)
             return;
@@ -89,10 +89,9 @@ public static class OutputColoring
                 ? warn : def;
         }
 
-        TextBlock block2 = block;
         void append(string t, Brush b)
         {
-            block2.Inlines.Add(new Run(t)
+            block.Inlines.Add(new Run(t)
             {
                 Foreground = b ?? def,
             });

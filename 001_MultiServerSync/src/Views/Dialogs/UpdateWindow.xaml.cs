@@ -45,7 +45,7 @@ public partial class UpdateWindow : FluentWindow
             if (!info.Found)
             {
                 stPublish.Visibility = Visibility.Collapsed;
-                version.Text = string.Concat("Current: ", current);
+                version.Text = "Current: " + current;
                 ct.Text = "No update is published on the server.";
             }
             else
@@ -59,9 +59,9 @@ public partial class UpdateWindow : FluentWindow
                 if (DateTime.TryParse(info.Date, out DateTime when))
                     publish = when.ToString("dd.MM.yyyy HH:mm");
 
-                version.Text = string.Concat("Current: ", current,
-                    "\nOn the server: ", info.Version,
-                    "  (", info.Title, ", ", publish, ")");
+                version.Text = "Current: " + current
+                    + "\nOn the server: " + info.Version
+                    + "  (" + info.Title + ", " + publish + ")";
 
                 if (!ready.Ok)
                 {
@@ -94,7 +94,7 @@ public partial class UpdateWindow : FluentWindow
         }
         catch (Exception exception)
         {
-            version.Text = string.Concat("Current: ", current);
+            version.Text = "Current: " + current;
             ct.Text = "Could not contact the update server: "
                 + exception.Message;
         }

@@ -29,13 +29,13 @@ public abstract class ObservableObject : INotifyPropertyChanged
 
 public sealed class RelayCommand : ICommand
 {
-    private readonly Action<object?> execute;
-    private readonly Predicate<object> canExecute;
+    private readonly Action<object?> _execute;
+    private readonly Predicate<object> _canExecute;
 
     public RelayCommand(Action<object?> execute, Predicate<object> canExecute = null)
     {
-        this.execute = execute ?? throw new ArgumentNullException(nameof(execute));
-        this.canExecute = canExecute;
+        _execute = execute ?? throw new ArgumentNullException(nameof(execute));
+        _canExecute = canExecute;
     }
 
     /// <summary>
@@ -43,9 +43,9 @@ public sealed class RelayCommand : ICommand
     /// InvalidateRequerySuggested.
     /// </summary>
     public event EventHandler CanExecuteChanged { add => CommandManager.RequerySuggested += value; remove => CommandManager.RequerySuggested -= value; }
-    public bool CanExecute(object parameter) => canExecute?.Invoke(parameter) ?? true;
+    public bool CanExecute(object parameter) => _canExecute?.Invoke(parameter) ?? true;
     /// <summary>
     /// The parameter is handed on to the action and to canExecute.
     /// </summary>
-    public void Execute(object parameter) => execute(parameter);
+    public void Execute(object parameter) => _execute(parameter);
 }
