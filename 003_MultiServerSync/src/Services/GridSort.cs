@@ -21,17 +21,17 @@ public static class GridSort
         if (oldKey == null) return;
 
         var newDeco = grid.GetValue(Deco.DecoProperty) as DataGridDataGridControllerDeco;
-        if (newDeco?.GridSortController is DataGridSortController c)
+        if (newDeco?.GridSortController is DataGridSortController controller)
         {
             // With no old sort controller the new grid starts unsorted; otherwise the old sort
             // descriptions are copied in the same order.
-            if (oldController is not DataGridSortController oc)
-                c.ClearSorting();
+            if (oldController is not DataGridSortController old)
+                controller.ClearSorting();
             else
             {
-                c.gridSortDescriptions.Clear();
-                for (var i = 0; i < oc.gridSortDescriptions.Count; i++)
-                    c.gridSortDescriptions.Add(oc.gridSortDescriptions[i]);
+                controller.gridSortDescriptions.Clear();
+                for (var i = 0; i < old.gridSortDescriptions.Count; i++)
+                    controller.gridSortDescriptions.Add(old.gridSortDescriptions[i]);
             }
         }
     }

@@ -1,17 +1,6 @@
 using System.IO;
 using System.IO.Pipes;
 using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Win32;
-using MultiServerSync.Core;
-using Wpf.Ui.Controls;
-using MultiServerSync.Models;
-using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
-using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
-using WpfColor = System.Windows.Media.Color;
-using WpfBrush = System.Windows.Media.SolidColorBrush;
-using WpfBrushes = System.Windows.Media.Brushes;
-using Application = System.Windows.Application;
 
 namespace MultiServerSync.Services;
 

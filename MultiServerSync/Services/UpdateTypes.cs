@@ -1,9 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http;
-using System.Text.Json;
-using MultiServerSync.Core;
-using MultiServerSync.Models;
-
 namespace MultiServerSync.Services;
 
 /// <summary>One update step report — <paramref name="Percent"/> of null is an
