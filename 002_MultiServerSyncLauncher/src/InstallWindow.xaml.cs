@@ -44,7 +44,7 @@ public sealed class InstallStep : INotifyPropertyChanged
         catch { }
         // Used when the theme resource is absent or the lookup throws, so a failed step still
         // shows in red.
-        var red = Color.FromRgb(196, 43, 43); return new SolidColorBrush(red);
+        return new SolidColorBrush(Color.FromRgb(196, 43, 43));
     }
 }
 

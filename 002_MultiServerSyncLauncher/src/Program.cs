@@ -45,14 +45,14 @@ internal static class Program
             if (probeServers.Length is 0) Console.WriteLine(Brand.ServersRequiredMessage);
             else
             {
-                string cacheMsi = UserInstall.CachedPayload();
-                int dlPort = 0;
+                string cachedMsi = UserInstall.CachedPayload();
+                int downloadPort = 0;
                 // The cached package is tried first, then a fresh download; a port of 0 means that
                 // attempt failed.
-                if (cacheMsi.Length > 0)
-                    dlPort = CredentialHandoff.Download(probeServers, UserInstall.CachePort(cacheMsi));
-                if (dlPort == 0) dlPort = CredentialHandoff.Download(probeServers);
-                if (dlPort != 0) return UserInstall.LaunchAfterInstall(dlPort);
+                if (cachedMsi.Length > 0)
+                    downloadPort = CredentialHandoff.Download(probeServers, UserInstall.CachePort(cachedMsi));
+                if (downloadPort == 0) downloadPort = CredentialHandoff.Download(probeServers);
+                if (downloadPort != 0) return UserInstall.LaunchAfterInstall(downloadPort);
                 Console.WriteLine($"{Brand.Display}: the download service is unreachable on your network. Connect and try again.");
             }
             return 1;
@@ -60,7 +60,7 @@ internal static class Program
 
         // With no servers given the default download is used; otherwise an unpinned server yields
         // port 0 instead of an error.
-        int port = probeServersUnset(args)
+        int port = NoServersGiven(args)
             ? CredentialHandoff.Download()
             : TryUnpinnedProbe(args);
 
@@ -73,7 +73,7 @@ internal static class Program
     /// <summary>
     /// Arguments beginning with '/' are switches, so only the rest count as servers.
     /// </summary>
-    private static bool probeServersUnset(string[] args)
+    private static bool NoServersGiven(string[] args)
         => UserInstall.EffectiveServers(args.Where(a => a.StartsWith('/') is false)).Length is 0;
 
     // The status probe is ADVISORY: a disabled/unpinned source must never error an install.
