@@ -33,8 +33,8 @@ public static partial class SshService
 
         if (server.UsePassword)
         {
-            var kbd = new KeyboardInteractiveAuthenticationMethod(server.Username);
-            kbd.AuthenticationPrompt += (_, e) =>
+            var keyboard = new KeyboardInteractiveAuthenticationMethod(server.Username);
+            keyboard.AuthenticationPrompt += (_, e) =>
             {
                 foreach (var prompt in e.Prompts)
                     prompt.Response = server.Password;
@@ -43,7 +43,7 @@ public static partial class SshService
             methods =
             [
                 new PasswordAuthenticationMethod(server.Username, server.Password),
-                kbd,
+                keyboard,
             ];
         }
         else
@@ -58,11 +58,10 @@ public static partial class SshService
             methods = [new PrivateKeyAuthenticationMethod(server.Username, key)];
         }
 
-        var info = new ConnectionInfo(server.Host, server.Port, server.Username, methods)
+        return new ConnectionInfo(server.Host, server.Port, server.Username, methods)
         {
             Timeout = TimeSpan.FromSeconds(settings.ConnectTimeoutSeconds),
         };
-        return info;
     }
 
     /// <summary>Run one remote command in a bounded exec channel. Never throws for a non-zero exit code (the
