@@ -13,7 +13,7 @@ public sealed partial class Workspace : ObservableObject
     [
         nameof(SelectedServers), nameof(CopyTargets), nameof(CommandTargets), nameof(PaneTitle),
         nameof(SelectionInfo), nameof(PaneEmptyHintVisibility), nameof(TargetsInfo), nameof(CommandTargetsInfo),
-        nameof(CommandSizeInfo), nameof(AllItemsSelected), nameof(AllServersSelected), nameof(TabCounts),
+        nameof(SelectedSizeInfo), nameof(AllItemsSelected), nameof(AllServersSelected), nameof(TabCounts),
     ];
 
     private readonly ObservableCollection<ServerCheck> _allServers = [];
@@ -109,7 +109,7 @@ public sealed partial class Workspace : ObservableObject
     /// Total size of the selected items in the file list. Empty while nothing is selected. Items of
     /// unknown size count as zero.
     /// </summary>
-    public string CommandSizeInfo
+    public string SelectedSizeInfo
     {
         get
         {

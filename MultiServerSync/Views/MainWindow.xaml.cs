@@ -280,7 +280,7 @@ public partial class MainWindow : FluentWindow
         // Cancelling or entering a blank name leaves the title unchanged.
         if (dialog.ShowDialog() == true && !string.IsNullOrWhiteSpace(dialog.Value))
         {
-            workspace.Title = dialog.Value!;
+            workspace.Title = dialog.Value;
         }
     }
 

@@ -154,7 +154,7 @@ public partial class RemoteBrowserWindow : FluentWindow
         if (dialog.ShowDialog() != true || string.IsNullOrWhiteSpace(dialog.Value))
             return;
 
-        var target = SshService.CombineRemote(CurrentPath, dialog.Value!);
+        var target = SshService.CombineRemote(CurrentPath, dialog.Value);
         try
         {
             BusyText.Text = "создание папки…";

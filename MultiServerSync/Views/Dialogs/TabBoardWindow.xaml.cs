@@ -160,7 +160,7 @@ public partial class TabBoardWindow
         var dialog = new InputDialog("Название вкладки", "Как назвать эту вкладку:", workspace.Title) { Owner = this };
         // A blank or cancelled answer leaves the title unchanged.
         if (dialog.ShowDialog() == true && !string.IsNullOrWhiteSpace(dialog.Value))
-            workspace.Title = dialog.Value!; // INotifyPropertyChanged обновляет и полоску вкладок, и доску
+            workspace.Title = dialog.Value; // INotifyPropertyChanged обновляет и полоску вкладок, и доску
     }
 
     void OnClosing(object? sender, CancelEventArgs e)
