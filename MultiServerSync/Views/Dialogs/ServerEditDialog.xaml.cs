@@ -183,7 +183,7 @@ public partial class ServerEditDialog : FluentWindow
     {
         e.CancelCommand();
 
-        if (e.DataObject.GetData(System.Windows.DataFormats.UnicodeText) is not string text)
+        if (e.DataObject.GetData(DataFormats.UnicodeText) is not string text)
             return;
 
         text = text.Trim();
